@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using DRADARIO.Plugin.Common.MVVM;
 using DRADARIO.Plugin.HID;
 
 using Log = SimHub.Logging.Current;
