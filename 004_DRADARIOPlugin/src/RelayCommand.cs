@@ -7,7 +7,7 @@ namespace DRADARIO.Plugin
     /// Command that forwards to delegates. It has no way to raise CanExecuteChanged by hand; WPF
     /// re-queries it on its own.
     /// </summary>
-    internal class RelayCommand : ICommand
+    public class RelayCommand : ICommand
     {
         private readonly Action<object> _execute;
         private readonly Predicate<object> _canExecute;

@@ -337,7 +337,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 Color = OxyColor.FromRgb(0xEF, 0x9F, 0x27),
                 Fill = OxyColor.FromArgb(0x38, 0xEF, 0x9F, 0x27),
                 StrokeThickness = 1.8,
-                Smooth = true,
+                InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline,
                 YAxisKey = "V",
             };
 
@@ -347,7 +347,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 Color = OxyColor.FromRgb(0xE1, 0x06, 0x00),
                 Fill = OxyColor.FromArgb(0x38, 0xE1, 0x06, 0x00),
                 StrokeThickness = 2,
-                Smooth = true,
+                InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline,
                 YAxisKey = "V",
             };
 
@@ -357,7 +357,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 Title = "LED current",
                 Color = OxyColor.FromRgb(196, 193, 184),
                 StrokeThickness = 1.2,
-                Smooth = true,
+                InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline,
                 YAxisKey = "I",
             };
 

@@ -1,0 +1,75 @@
+/*
+ * The inner plug-in for the wheel VID 0x1FC9 / PID 0x8349. The router creates it by reflection,
+ * sets PluginManager and the two bridges, then calls Init; it is reached only through the router,
+ * so it does not implement the host's IPlugin. Init creates the shared settings and the one
+ * MainWindowModel, whose constructor starts watching for the wheel.
+ */
+using System.Windows.Controls;
+using System.Windows.Data;
+using SimHub.Plugins;
+using DRADARIO.Plugin.V133.HID.Types;
+using DRADARIO.Plugin.V133.Services;
+using DRADARIO.Plugin.V133.ViewModels;
+
+namespace DRADARIO.Plugin.V133
+{
+    public class DRADARIOPlugin
+    {
+        private MainWindowModel _mainWindowModel;
+
+        public PluginManager PluginManager { get; set; }
+
+        /// <summary>
+        /// The router's settings bridge (Read, Save), typed object because its type lives in the
+        /// router's assembly.
+        /// </summary>
+        public object SettingsBridge { get; set; }
+
+        /// <summary>
+        /// The router's delegate bridge (Attach, Detach); MainWindowModel reads it by reflection.
+        /// </summary>
+        public object DelegateBridge { get; set; }
+
+        public DRADARIOPluginSettings Settings { get; private set; }
+
+        public void Init(PluginManager pluginManager)
+        {
+            PluginManager = pluginManager;
+            Settings = new DRADARIOPluginSettings();
+            _mainWindowModel = new MainWindowModel(this, Settings);
+            _mainWindowModel.ThemeChangeRequested += OnThemeChangeRequested;
+        }
+
+        public void End(PluginManager pluginManager)
+        {
+            _mainWindowModel?.UnlockDeviceOnPluginExit();
+            _mainWindowModel?.Dispose();
+        }
+
+        /// <summary>
+        /// A placeholder over the main window model until the screens are in the build.
+        /// </summary>
+        public Control GetWPFSettingsControl(PluginManager pluginManager)
+        {
+            var text = new TextBlock { Margin = new System.Windows.Thickness(12) };
+            text.SetBinding(TextBlock.TextProperty, new Binding("Settings.DeviceName"));
+            return new UserControl { DataContext = _mainWindowModel, Content = text };
+        }
+
+        public void OnRouterPanelActivated(bool active)
+        {
+            _mainWindowModel?.OnRouterPanelActivated(active);
+        }
+
+        /// <summary>
+        /// A device without a known type (null) keeps the current theme.
+        /// </summary>
+        private void OnThemeChangeRequested(object sender, DeviceType? deviceType)
+        {
+            if (deviceType == DeviceType.DRADARIO_Porsche_911_Cup)
+                ThemeManager.CurrentTheme = Theme.Porsche;
+            else if (deviceType == DeviceType.DRADARIO_Mustang_GT3)
+                ThemeManager.CurrentTheme = Theme.Mustang;
+        }
+    }
+}
