@@ -42,7 +42,7 @@ namespace DRADARIO.Plugin.V1.Services
 
             try
             {
-                string jsonString = await _httpClient.GetStringAsync(VERSION_URL);
+                string jsonString = await _httpClient.GetStringAsync(Environment.GetEnvironmentVariable("DRADARIO_VERSION_URL") ?? VERSION_URL);
                 JObject data = JObject.Parse(jsonString);
                 
                 // Try with underscores first

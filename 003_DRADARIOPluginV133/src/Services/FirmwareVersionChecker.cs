@@ -56,7 +56,7 @@ namespace DRADARIO.Plugin.V133.Services
 
             try
             {
-                string response   = await _httpClient.GetStringAsync(VERSION_URL);
+                string response   = await _httpClient.GetStringAsync(Environment.GetEnvironmentVariable("DRADARIO_VERSION_URL") ?? VERSION_URL);
                 var    json       = JObject.Parse(response);
                 var    normalizedDeviceName = deviceName.Replace(" ", "_");
 
