@@ -5,11 +5,11 @@
  * MainWindowModel, whose constructor starts watching for the wheel.
  */
 using System.Windows.Controls;
-using System.Windows.Data;
 using SimHub.Plugins;
 using DRADARIO.Plugin.V133.HID.Types;
 using DRADARIO.Plugin.V133.Services;
 using DRADARIO.Plugin.V133.ViewModels;
+using DRADARIO.Plugin.V133.Views;
 
 namespace DRADARIO.Plugin.V133
 {
@@ -47,13 +47,14 @@ namespace DRADARIO.Plugin.V133
         }
 
         /// <summary>
-        /// A placeholder over the main window model until the screens are in the build.
+        /// The main view over the one main window model; the theme manager keeps its theme
+        /// dictionary in this view's resources.
         /// </summary>
         public Control GetWPFSettingsControl(PluginManager pluginManager)
         {
-            var text = new TextBlock { Margin = new System.Windows.Thickness(12) };
-            text.SetBinding(TextBlock.TextProperty, new Binding("Settings.DeviceName"));
-            return new UserControl { DataContext = _mainWindowModel, Content = text };
+            var view = new MainView { DataContext = _mainWindowModel };
+            ThemeManager.Initialize(view);
+            return view;
         }
 
         public void OnRouterPanelActivated(bool active)
