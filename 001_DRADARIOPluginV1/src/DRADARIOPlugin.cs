@@ -3,6 +3,7 @@ using SimHub.Plugins;
 using DRADARIO.Plugin.V1.HID.Types;
 using DRADARIO.Plugin.V1.Services;
 using DRADARIO.Plugin.V1.ViewModels;
+using DRADARIO.Plugin.V1.Views;
 
 namespace DRADARIO.Plugin.V1
 {
@@ -47,11 +48,14 @@ namespace DRADARIO.Plugin.V1
         }
 
         /// <summary>
-        /// A placeholder over the main model until the views are written.
+        /// The main view over the one MainWindowModel created in Init; the theme manager keeps its
+        /// theme dictionary in this view's resources.
         /// </summary>
         public Control GetWPFSettingsControl(PluginManager pluginManager)
         {
-            return new UserControl { DataContext = MainWindowModel };
+            var view = new MainView { DataContext = MainWindowModel };
+            ThemeManager.Initialize(view);
+            return view;
         }
 
         /// <summary>

@@ -20,6 +20,8 @@ namespace DRADARIO.Plugin.V1.ViewModels
         {
             Settings = settings;
             CheckVersionCommand = new RelayCommand(async _ => await CheckVersionAsync(), _ => !IsChecking);
+            // The page checks when it opens; the command checks again.
+            _ = CheckVersionAsync();
         }
 
         public DRADARIOPluginSettings Settings { get; }
