@@ -92,7 +92,7 @@ namespace DRADARIO.Tests
 
                 settings.FirmwareVersion = "X_v155";
                 page.CheckVersionCommand.Execute(null);
-                for (int i = 0; i < 100 && !page.IsUpToDate; i++)
+                for (int i = 0; i < 100 && page.StatusMessage != "Firmware is up to date"; i++)
                     await Task.Delay(50);
                 Assert.Equal((true, "Firmware is up to date"), (page.IsUpToDate, page.StatusMessage));
 
