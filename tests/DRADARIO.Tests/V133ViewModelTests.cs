@@ -49,8 +49,12 @@ namespace DRADARIO.Tests
             vm.MasterClutchIsRH = true;
             Assert.Equal(ClutchMode.Smart, vm.LeftClutchMode);
 
+            var raised = new System.Collections.Generic.List<string>();
+            vm.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
             vm.ClutchesEnabled = false;
             Assert.Equal((ClutchMode.Analog, ClutchMode.Analog, false), (vm.LeftClutchMode, vm.RightClutchMode, vm.MasterClutch));
+            Assert.Contains(nameof(vm.RightClutchCanBeAnalog), raised);
+            Assert.Contains(nameof(vm.LeftClutchModeText), raised);
         }
 
         [Fact]

@@ -63,8 +63,12 @@ namespace DRADARIO.Tests
             Assert.False(_page.LeftClutchCanBeAnalog);
 
             _page.MasterClutch = true;
+            var raised = new System.Collections.Generic.List<string>();
+            _page.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
             _page.ClutchesEnabled = false;
             Assert.Equal((ClutchMode.Analog, ClutchMode.Analog, false), (_page.LeftClutchMode, _page.RightClutchMode, _page.MasterClutch));
+            Assert.Contains(nameof(_page.LeftClutchCanBeAnalog), raised);
+            Assert.Contains(nameof(_page.RightClutchModeText), raised);
 
             _page.LeftClutchIsSmart = true;
             Assert.Equal(ClutchMode.Button, _page.RightClutchMode);

@@ -943,6 +943,10 @@ namespace DRADARIO.Plugin.V1.ViewModels
                 OnPropertyChanged(nameof(RightClutchIsSmart));
                 OnPropertyChanged(nameof(RightClutchShowAdvanced));
                 OnPropertyChanged(nameof(MasterClutch));
+                OnPropertyChanged(nameof(LeftClutchModeText));
+                OnPropertyChanged(nameof(RightClutchModeText));
+                OnPropertyChanged(nameof(LeftClutchCanBeAnalog));
+                OnPropertyChanged(nameof(RightClutchCanBeAnalog));
             }
 
             // This runs after the resets, so they are part of the same RAM write.

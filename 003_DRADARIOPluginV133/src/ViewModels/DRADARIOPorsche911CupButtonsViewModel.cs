@@ -1216,6 +1216,10 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 OnPropertyChanged(nameof(RightClutchIsSmart));
                 OnPropertyChanged(nameof(RightClutchShowAdvanced));
                 OnPropertyChanged(nameof(MasterClutch));
+                OnPropertyChanged(nameof(LeftClutchModeText));
+                OnPropertyChanged(nameof(RightClutchModeText));
+                OnPropertyChanged(nameof(LeftClutchCanBeAnalog));
+                OnPropertyChanged(nameof(RightClutchCanBeAnalog));
             }
 
             // Runs for both enabling and disabling, so the reset modes reach the configuration and
