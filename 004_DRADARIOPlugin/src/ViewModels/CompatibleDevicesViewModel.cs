@@ -43,7 +43,7 @@ namespace DRADARIO.Plugin.ViewModels
         // double duty as the user's saved collection, so the header reads as
         // "YOUR COLLECTION" instead of "RECENTLY USED" — same bucket either
         // way, just framed for the browsing case.
-        public string RecentSectionLabel => HasConnected ? "YOUR COLLECTION" : "RECENTLY USED";
+        public string RecentSectionLabel => HasConnected ? "RECENTLY USED" : "YOUR COLLECTION";
 
         // Footer count: all three buckets combined. Singular when there's
         // exactly one device, e.g. "1 WHEEL" / "3 WHEELS".
