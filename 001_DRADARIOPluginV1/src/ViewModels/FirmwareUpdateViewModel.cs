@@ -19,7 +19,9 @@ namespace DRADARIO.Plugin.V1.ViewModels
         public FirmwareUpdateViewModel(DRADARIOPluginSettings settings)
         {
             Settings = settings;
-            CheckVersionCommand = new RelayCommand(async _ => await CheckVersionAsync(), _ => !IsChecking);
+            // The button stays usable: nothing re-queries a predicate after the check, and a second
+            // check while one runs is harmless.
+            CheckVersionCommand = new RelayCommand(async _ => await CheckVersionAsync());
             // The page checks when it opens; the command checks again.
             _ = CheckVersionAsync();
         }
