@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Controls;
 using SimHub.Plugins;
 using DRADARIO.Plugin.V1.HID.Types;
@@ -13,6 +14,10 @@ namespace DRADARIO.Plugin.V1
     /// </summary>
     public class DRADARIOPlugin
     {
+        // The key of this part's settings in the host's storage, read and saved through the router's
+        // settings bridge.
+        private const string SettingsKey = "DRADARIO.V1.Settings";
+
         public PluginManager PluginManager { get; set; }
 
         /// <summary>
@@ -36,13 +41,19 @@ namespace DRADARIO.Plugin.V1
         /// </summary>
         public void Init(PluginManager pluginManager)
         {
-            Settings = new DRADARIOPluginSettings();
+            // The bridge is reached by reflection, as MainWindowModel reaches DelegateBridge; with no
+            // bridge, or nothing stored, the settings start fresh.
+            var read = SettingsBridge?.GetType().GetProperty("Read")?.GetValue(SettingsBridge) as Func<string, Func<object>, object>;
+            Settings = read?.Invoke(SettingsKey, () => new DRADARIOPluginSettings()) as DRADARIOPluginSettings
+                ?? new DRADARIOPluginSettings();
             MainWindowModel = new MainWindowModel(this, Settings);
             MainWindowModel.ThemeChangeRequested += OnThemeChangeRequested;
         }
 
         public void End(PluginManager pluginManager)
         {
+            var save = SettingsBridge?.GetType().GetProperty("Save")?.GetValue(SettingsBridge) as Action<string, object>;
+            save?.Invoke(SettingsKey, Settings);
             MainWindowModel.UnlockDeviceOnPluginExit();
             MainWindowModel.Dispose();
         }

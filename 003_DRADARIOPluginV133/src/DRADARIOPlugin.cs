@@ -1,9 +1,11 @@
 /*
  * The inner plug-in for the wheel VID 0x1FC9 / PID 0x8349. The router creates it by reflection,
  * sets PluginManager and the two bridges, then calls Init; it is reached only through the router,
- * so it does not implement the host's IPlugin. Init creates the shared settings and the one
- * MainWindowModel, whose constructor starts watching for the wheel.
+ * so it does not implement the host's IPlugin. Init reads the shared settings through the router's
+ * settings bridge (End saves them) and creates the one MainWindowModel, whose constructor starts
+ * watching for the wheel.
  */
+using System;
 using System.Windows.Controls;
 using SimHub.Plugins;
 using DRADARIO.Plugin.V133.HID.Types;
@@ -15,6 +17,10 @@ namespace DRADARIO.Plugin.V133
 {
     public class DRADARIOPlugin
     {
+        // The key of this part's settings in the host's storage, read and saved through the router's
+        // settings bridge.
+        private const string SettingsKey = "DRADARIO.V133.Settings";
+
         private MainWindowModel _mainWindowModel;
 
         public PluginManager PluginManager { get; set; }
@@ -35,13 +41,19 @@ namespace DRADARIO.Plugin.V133
         public void Init(PluginManager pluginManager)
         {
             PluginManager = pluginManager;
-            Settings = new DRADARIOPluginSettings();
+            // The bridge is reached by reflection, as MainWindowModel reaches DelegateBridge; with no
+            // bridge, or nothing stored, the settings start fresh.
+            var read = SettingsBridge?.GetType().GetProperty("Read")?.GetValue(SettingsBridge) as Func<string, Func<object>, object>;
+            Settings = read?.Invoke(SettingsKey, () => new DRADARIOPluginSettings()) as DRADARIOPluginSettings
+                ?? new DRADARIOPluginSettings();
             _mainWindowModel = new MainWindowModel(this, Settings);
             _mainWindowModel.ThemeChangeRequested += OnThemeChangeRequested;
         }
 
         public void End(PluginManager pluginManager)
         {
+            var save = SettingsBridge?.GetType().GetProperty("Save")?.GetValue(SettingsBridge) as Action<string, object>;
+            save?.Invoke(SettingsKey, Settings);
             _mainWindowModel?.UnlockDeviceOnPluginExit();
             _mainWindowModel?.Dispose();
         }

@@ -26,6 +26,7 @@ namespace DRADARIO.Plugin.V133.HID
         /// Any flag other than Off reads as true, and writing true stores Group1, so a button set
         /// to Group2 becomes Group1 after its read value of true is written back.
         /// </summary>
+        [JsonIgnore]
         public bool IsMagicMode
         {
             get => MagicFlag != MagicFlag.Off;
@@ -44,6 +45,7 @@ namespace DRADARIO.Plugin.V133.HID
 
         public MagicFlag MagicFlag { get; set; }
 
+        [JsonIgnore]
         public bool IsMagicMode
         {
             get => MagicFlag != MagicFlag.Off;
@@ -215,6 +217,7 @@ namespace DRADARIO.Plugin.V133.HID
         // -------------------------------------------------------------------
         // Backwards-compat shim: exposes the flat per-encoder magic flags.
         // -------------------------------------------------------------------
+        [JsonIgnore]
         public DRADARIOLegacyEncoderShim EncodersLegacy => new DRADARIOLegacyEncoderShim(this);
     }
 
