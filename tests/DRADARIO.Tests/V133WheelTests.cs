@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using DRADARIO.Plugin.V133.HID;
+using DRADARIO.Plugin.V133.HID.Commands;
 using DRADARIO.Plugin.V133.HID.Types;
 using DRADARIO.Stubs;
 using Xunit;
@@ -138,6 +139,21 @@ namespace DRADARIO.Tests
             _device.Disconnect();
             Assert.False(await _device.SetConfigurationAsync(new DRADARIOPorscheConfiguration()));
             Assert.Equal(new[] { "Device not connected", "Failed to set configuration: Failed to send command" }, _errors);
+        }
+
+        [Fact]
+        public async Task QueueDisposedDuringACommandStillServesTheCallerBehindIt()
+        {
+            _device.Connect();
+            _wheel.Answers = false;
+            var queue = new HIDCommandQueue(_device);
+            var report = new byte[64];
+            report[0] = 0x78;
+            var first = queue.SendCommandAsync(report, 300);
+            var second = queue.SendCommandAsync(report, 300);
+            queue.Dispose();
+            Assert.False((await first).Success);
+            Assert.Same(second, await Task.WhenAny(second, Task.Delay(2000)));
         }
 
         [Fact]

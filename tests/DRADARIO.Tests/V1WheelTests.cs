@@ -113,8 +113,10 @@ namespace DRADARIO.Tests
         {
             _device.Connect();
             _wheel.Answers = false;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             Assert.Null(await _device.GetConfigurationAsync());
             Assert.Contains("Failed to get configuration: No response received within timeout", _errors);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 2000); // its own 1 s, not the stream's 3 s
         }
 
         [Fact]

@@ -88,6 +88,7 @@ namespace DRADARIO.Plugin.V1.HID
                 {
                     // Sized to the full input report length, whatever number of bytes arrives.
                     var buffer = new byte[_hidDevice.MaxInputReportLength];
+                    _hidStream.ReadTimeout = timeout;
                     var bytesRead = _hidStream.Read(buffer, 0, buffer.Length);
 
                     if (bytesRead > 0)
@@ -130,6 +131,7 @@ namespace DRADARIO.Plugin.V1.HID
         {
             if (!_disposed)
             {
+                _disposed = true;
                 Disconnect();
                 _commandQueue?.Dispose();
                 _hidStream?.Dispose();

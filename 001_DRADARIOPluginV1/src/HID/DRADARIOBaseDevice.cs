@@ -106,6 +106,7 @@ namespace DRADARIO.Plugin.V1.HID
                     // whole buffer is returned whenever at least one byte was read; callers check
                     // the report ID in byte 0 themselves.
                     var buffer = new byte[_hidDevice.MaxInputReportLength];
+                    _hidStream.ReadTimeout = timeout;
                     var bytesRead = _hidStream.Read(buffer, 0, buffer.Length);
                     
                     if (bytesRead > 0)
@@ -149,6 +150,7 @@ namespace DRADARIO.Plugin.V1.HID
             // queue is disposed.
             if (!_disposed)
             {
+                _disposed = true;
                 Disconnect();
                 _commandQueue?.Dispose();
                 _hidStream?.Dispose();

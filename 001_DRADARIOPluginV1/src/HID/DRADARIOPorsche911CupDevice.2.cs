@@ -110,6 +110,7 @@ namespace DRADARIO.Plugin.V1.HID
             catch (Exception ex)
             {
                 OnErrorOccurred($"Connection failed: {ex.Message}");
+                _hidStream?.Dispose();
                 CurrentState = DeviceState.Error;
                 return false;
             }
@@ -516,8 +517,8 @@ namespace DRADARIO.Plugin.V1.HID
                 command[2] = 0x03;                // Exit Button Config Tab (NO RESPONSE)
                 
                 // Fire and forget - command doesn't respond
-                await _commandQueue.SendCommandAsync(command, 100, false);
-                return true; // Always trust that command was sent
+                var response = await _commandQueue.SendCommandAsync(command, 100, false);
+                return response.Success;
             }
             catch (Exception ex)
             {

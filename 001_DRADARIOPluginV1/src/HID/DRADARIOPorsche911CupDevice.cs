@@ -226,6 +226,7 @@ namespace DRADARIO.Plugin.V1.HID
             catch (Exception ex)
             {
                 OnErrorOccurred($"Connection failed: {ex.Message}");
+                _hidStream?.Dispose();
                 CurrentState = DeviceState.Error;
                 return false;
             }
@@ -626,10 +627,10 @@ namespace DRADARIO.Plugin.V1.HID
                 command[0] = REPORT_ID_MAGIC;
                 command[1] = CMD_GET_CONFIG; // 02
                 command[2] = 0x03;            // Subcommand for tab exit
-                // The queue's result is discarded, so this returns true unless an exception is
-                // thrown, for example after the queue was disposed.
-                await _commandQueue.SendCommandAsync(command, 100, expectsResponse: false);
-                return true;
+                // A failed write returns false, as does an exception, for example after the queue
+                // was disposed.
+                var response = await _commandQueue.SendCommandAsync(command, 100, expectsResponse: false);
+                return response.Success;
             }
             catch (Exception ex)
             {

@@ -157,7 +157,7 @@ namespace DRADARIO.Plugin.V133.HID
         {
             lock (_hidLock)
             {
-                // A read holds _hidLock until a report arrives or the stream's read timeout
+                // A read holds _hidLock until a report arrives or the requested timeout
                 // expires. Sends from other threads wait that long.
                 if (!IsConnected || _hidDevice == null)
                 {
@@ -170,6 +170,7 @@ namespace DRADARIO.Plugin.V133.HID
                     // The buffer is sized to the longest input report, including the report-ID
                     // byte. It is returned whole, not trimmed to bytesRead.
                     var buffer = new byte[_hidDevice.MaxInputReportLength];
+                    _hidStream.ReadTimeout = timeout;
                     int bytesRead = _hidStream.Read(buffer, 0, buffer.Length);
 
                     return bytesRead > 0 ? buffer : null;
@@ -225,6 +226,7 @@ namespace DRADARIO.Plugin.V133.HID
         {
             if (!_disposed)
             {
+                _disposed = true;
                 // Disconnect runs on every first Dispose, even when never connected.
                 // Implementations must allow that.
                 Disconnect();

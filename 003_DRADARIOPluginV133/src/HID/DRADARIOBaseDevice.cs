@@ -109,6 +109,7 @@ namespace DRADARIO.Plugin.V133.HID
                     // untrimmed. For example, if the maximum is 65 bytes and 10 are read, the
                     // caller gets 65 bytes with the rest zero.
                     byte[] buffer = new byte[_hidDevice.MaxInputReportLength];
+                    _hidStream.ReadTimeout = timeout;
                     int bytesRead = _hidStream.Read(buffer, 0, buffer.Length);
 
                     if (bytesRead > 0)
@@ -152,6 +153,7 @@ namespace DRADARIO.Plugin.V133.HID
         {
             if (!_disposed)
             {
+                _disposed = true;
                 // Disconnect runs first, so the device is closed before the command queue and the
                 // stream behind it are disposed.
                 Disconnect();

@@ -125,6 +125,7 @@ namespace DRADARIO.Plugin.V133.HID
             catch (Exception ex)
             {
                 OnErrorOccurred($"Connection failed: {ex.Message}");
+                _hidStream?.Dispose();
                 CurrentState = DeviceState.Error;
                 return false;
             }
@@ -562,8 +563,8 @@ namespace DRADARIO.Plugin.V133.HID
                 cmd[2] = 0x03;   // tab-exit
 
                 // Fire-and-forget: the wheel does not echo on this command.
-                await _commandQueue.SendCommandAsync(cmd, timeoutMs: 100, expectsResponse: false);
-                return true;
+                var response = await _commandQueue.SendCommandAsync(cmd, timeoutMs: 100, expectsResponse: false);
+                return response.Success;
             }
             catch (Exception ex)
             {

@@ -144,6 +144,7 @@ namespace DRADARIO.Plugin.V133.HID
             catch (Exception ex)
             {
                 OnErrorOccurred($"Connection failed: {ex.Message}");
+                _hidStream?.Dispose();
                 CurrentState = DeviceState.Error;
                 return false;
             }
@@ -575,8 +576,7 @@ namespace DRADARIO.Plugin.V133.HID
         }
 
         /// <summary>
-        /// Unlike the enter call, the queue's result is discarded, and true is returned unless an
-        /// exception escapes.
+        /// Like the enter call, returns whether the queue sent the report.
         /// </summary>
         public async Task<bool> SendTabExitButtonConfigAsync()
         {
@@ -587,8 +587,8 @@ namespace DRADARIO.Plugin.V133.HID
                 report[1] = CMD_GET_CONFIG;
                 report[2] = 0x03; // TABEXIT_BUTTON
 
-                await _commandQueue.SendCommandAsync(report, 100, expectsResponse: false);
-                return true;
+                var response = await _commandQueue.SendCommandAsync(report, 100, expectsResponse: false);
+                return response.Success;
             }
             catch (Exception ex)
             {

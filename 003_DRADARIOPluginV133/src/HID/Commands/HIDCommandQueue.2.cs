@@ -85,16 +85,13 @@ namespace DRADARIO.Plugin.V133.HID.Commands
             }
             finally
             {
-                if (!_disposed)
+                try
                 {
-                    try
-                    {
-                        _commandSemaphore.Release();
-                    }
-                    catch (ObjectDisposedException)
-                    {
-                        // Disposed while we held the semaphore; nothing to do.
-                    }
+                    _commandSemaphore.Release();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Disposed while we held the semaphore; nothing to do.
                 }
             }
         }
@@ -128,7 +125,7 @@ namespace DRADARIO.Plugin.V133.HID.Commands
             if (_disposed) return;
 
             // Only the flag is set. Later calls are refused, and a command that is already running
-            // skips its Release.
+            // still releases the slot to the callers queued behind it.
             _disposed = true;
 
             // Deliberately NOT disposing _commandSemaphore: a queued task may

@@ -92,11 +92,8 @@ namespace DRADARIO.Plugin.V133.HID.Commands
             }
             finally
             {
-                if (!_disposed)
-                {
-                    try { sem.Release(); }
-                    catch (ObjectDisposedException) { }
-                }
+                try { sem.Release(); }
+                catch (ObjectDisposedException) { }
             }
         }
 
