@@ -410,7 +410,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
                 measureStart.Stop();
                 StatusMessage = "Turning LEDs off...";
-                await _device.PaintAllLedsAsync(0, 0, 0, 50);
+                if (_device != null) await _device.PaintAllLedsAsync(0, 0, 0, 50);
 
                 // Steps are added only after every stage succeeded. On an abort, Steps stays empty
                 // and HasResults stays false.
@@ -475,10 +475,13 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 MaxBrightnessMessage = "Wheel not connected — cannot estimate.";
                 return;
             }
+            // The disconnect handler nulls _device mid-sweep, so the writes and reads keep this
+            // reference and the field is only checked for the disconnect.
+            var device = _device;
 
             ResetSeriesForMaxBright();
 
-            await _device.SendTabExitButtonConfigAsync();
+            await device.SendTabExitButtonConfigAsync();
             await Task.Delay(150);
 
             int? cliffLevel = null;
@@ -491,7 +494,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 int level = 0;
                 while (level <= 255)
                 {
-                    if (!await _device.PaintAllLedsAsync((byte)level, (byte)level, (byte)level, 0))
+                    if (!await device.PaintAllLedsAsync((byte)level, (byte)level, (byte)level, 0))
                     {
                         stopReason = $"USB write failed at level {level}";
                         break;
@@ -510,7 +513,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                     int ok = 0;
                     for (int i = 0; i < RampSamplesPerPoint; i++)
                     {
-                        var d = await _device.RefreshDiagnosticsAsync();
+                        var d = await device.RefreshDiagnosticsAsync();
                         if (d != null)
                         {
                             sumV += d.Rail5VMillivolts;
@@ -653,7 +656,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 MaxBrightnessMessage =
                     "Pushed past the 3500 mV safety threshold without a hard disconnect. The wheel is operating outside its expected envelope — running it at full brightness long-term may still risk intermittent dimming or instability even though no disconnect occurred during the test.";
             }
-            else
+            else if (stopReason.IndexOf("ramp completed", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 MaxBrightnessMessage = "No cliff detected — the wheel reached full brightness without browning out. Your USB power delivery has plenty of headroom.";
             }
@@ -663,7 +666,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
         private async Task<DRADARIODiagnostics> SampleOnceAsync(byte r, byte g, byte b, double globalPct)
         {
-            if (!await _device.PaintAllLedsAsync(r, g, b, 0)) return null;
+            if (_device == null || !await _device.PaintAllLedsAsync(r, g, b, 0)) return null;
             await Task.Delay(RampStepDelayMs);
             if (_device == null || !_device.IsConnected) return null;
 
@@ -671,7 +674,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             int ok = 0;
             for (int i = 0; i < RampSamplesPerPoint; i++)
             {
-                var d = await _device.RefreshDiagnosticsAsync();
+                var d = _device == null ? null : await _device.RefreshDiagnosticsAsync();
                 if (d != null)
                 {
                     sumV += d.Rail5VMillivolts;
@@ -747,7 +750,10 @@ namespace DRADARIO.Plugin.V133.ViewModels
             // 0, so a failure right after idle leaves this at 0 and shows nothing.
             if (_lastSuccessfulPct > 0)
             {
-                double failPct = _lastSuccessfulPct;
+                // The 0–150 ramp position is turned into the sweep's 0–100 scale. Each third adds
+                // one channel, so 150 is all three at RampMaxLevel, which the sweep plots at 127 /
+                // 255 × 100 ≈ 49.8 %.
+                double failPct = _lastSuccessfulPct / 150.0 * RampMaxLevel / 255.0 * 100.0;
                 double recPct = failPct * 0.95;
                 MaxBrightnessMessage =
                     $"Recommended maximum brightness: {recPct:F1}%. " +

@@ -565,7 +565,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 StatusMessage = "Turning LEDs off...";
                 // Darkens the LEDs before the results are shown and before the prompt appears, so
                 // the wheel does not stay lit at white.
-                await _device.PaintAllLedsAsync(0, 0, 0, 50);
+                if (_device != null) await _device.PaintAllLedsAsync(0, 0, 0, 50);
 
                 // Build the four landmark steps from the averaged samples;
                 // the dense ramp only feeds the chart.
@@ -665,6 +665,9 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 MaxBrightnessMessage = "Wheel not connected — cannot estimate.";
                 return;
             }
+            // The disconnect handler nulls _device mid-sweep, so the writes and reads keep this
+            // reference and the field is only checked for the disconnect.
+            var device = _device;
 
             // Clears the ramp curves, since the sweep plots on a different x scale and voltage
             // range.
@@ -672,7 +675,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
             // Same preparation and 150 ms pause as the ramp, repeated because this phase starts
             // from a fresh paint sequence.
-            await _device.SendTabExitButtonConfigAsync();
+            await device.SendTabExitButtonConfigAsync();
             await System.Threading.Tasks.Task.Delay(150);
 
             // Set only when the user chooses Stop at the threshold. It then becomes the failure
@@ -700,7 +703,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 {
                     // Push the current full-RGB level and let it settle
                     // before sampling.
-                    if (!await _device.PaintAllLedsAsync((byte)level, (byte)level, (byte)level, 0))
+                    if (!await device.PaintAllLedsAsync((byte)level, (byte)level, (byte)level, 0))
                     {
                         stopReason = $"USB write failed at level {level}";
                         break;
@@ -724,7 +727,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                     // that answered. With two of three replies, the sum is divided by 2.
                     for (int i = 0; i < RampSamplesPerPoint; i++)
                     {
-                        var d = await _device.RefreshDiagnosticsAsync();
+                        var d = await device.RefreshDiagnosticsAsync();
                         if (d != null) { sumV += d.Rail5VMillivolts; sum33 += d.Rail3V3Millivolts; sumI += d.LedsLoadMilliamps; ok++; }
                         if (i < RampSamplesPerPoint - 1) await System.Threading.Tasks.Task.Delay(RampSampleIntervalMs);
                     }
@@ -904,7 +907,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                         "running it at full brightness long-term may still risk intermittent dimming or instability " +
                         "even though no disconnect occurred during the test.";
                 }
-                else
+                else if (stopReason.IndexOf("ramp completed", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // Reached when the loop runs past 255 without any reading at or below 3500 mV
                     // and no device failure occurs.
@@ -925,9 +928,9 @@ namespace DRADARIO.Plugin.V133.ViewModels
         // whole run in that case.
         private async Task<DRADARIODiagnostics?> SampleOnceAsync(byte r, byte g, byte b, double globalPct)
         {
-            // The paint result is checked first. A false return means no point is plotted, and the
-            // caller aborts the whole run.
-            if (!await _device!.PaintAllLedsAsync(r, g, b, 0)) return null;
+            // The paint result is checked first. A lost wheel or a false return means no point is
+            // plotted, and the caller aborts the whole run.
+            if (_device == null || !await _device.PaintAllLedsAsync(r, g, b, 0)) return null;
 
             await Task.Delay(RampStepDelayMs);
 
@@ -943,7 +946,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             int ok = 0;
             for (int i = 0; i < RampSamplesPerPoint; i++)
             {
-                var d = await _device.RefreshDiagnosticsAsync();
+                var d = _device == null ? null : await _device.RefreshDiagnosticsAsync();
                 if (d != null) { sumV += d.Rail5VMillivolts; sum33 += d.Rail3V3Millivolts; sumI += d.LedsLoadMilliamps; ok++; }
                 if (i < RampSamplesPerPoint - 1) await Task.Delay(RampSampleIntervalMs);
             }
@@ -1045,9 +1048,10 @@ namespace DRADARIO.Plugin.V133.ViewModels
             // 95 %-of-cliff backoff the max-brightness scan uses.
             if (_lastSuccessfulPct > 0)
             {
-                // The percentage is on the 0–150 ramp scale, not on the 0–100 sweep scale. A last
-                // success at 40 % recommends 38.0 %.
-                double failurePct = _lastSuccessfulPct;
+                // The 0–150 ramp position is turned into the sweep's 0–100 scale. Each third adds
+                // one channel, so 150 is all three at RampMaxLevel, which the sweep plots at 127 /
+                // 255 × 100 ≈ 49.8 %. A last success at 40 recommends 12.6 %.
+                double failurePct = _lastSuccessfulPct / 150.0 * RampMaxLevel / 255.0 * 100.0;
                 double safePct = failurePct * 0.95;
                 MaxBrightnessMessage =
                     $"Recommended maximum brightness: {safePct:F1}%. " +
