@@ -120,6 +120,19 @@ namespace DRADARIO.Tests
         }
 
         [Fact]
+        public async Task ButtonsPageClosedDuringAReloadLetsTheReloadEnd()
+        {
+            _device.Connect();
+            var page = new DRADARIO.Plugin.V1.ViewModels.DRADARIOPorsche911CupButtonsViewModel(_device, new DRADARIO.Plugin.V1.DRADARIOPluginSettings());
+            for (int i = 0; i < 100 && page.IsLoadingConfiguration; i++)
+                await Task.Delay(50);
+            _wheel.Answers = false;
+            var reload = page.LoadConfigurationFromDeviceAsync();
+            page.Dispose();
+            Assert.Null(await Record.ExceptionAsync(() => reload));
+        }
+
+        [Fact]
         public void ManagerPresenceCheckSeesOnlyItsWheel()
         {
             var check = typeof(HIDDeviceManager).GetMethod("GetAvailableDeviceTypes", BindingFlags.NonPublic | BindingFlags.Instance);

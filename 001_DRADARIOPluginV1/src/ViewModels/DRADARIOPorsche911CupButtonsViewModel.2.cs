@@ -156,7 +156,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
                 // skipped.
                 IsLoadingConfiguration = false;
                 HasUnsavedChanges = false;
-                _operationSemaphore.Release();
+                if (!_disposed) _operationSemaphore.Release();
             }
         }
 
@@ -799,7 +799,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
             finally
             {
                 IsLoadingConfiguration = false;
-                _operationSemaphore.Release();
+                if (!_disposed) _operationSemaphore.Release();
             }
         }
 
@@ -873,7 +873,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
                 {
                     IsSavingConfiguration = false;
                 }
-                if (semaphoreAcquired)
+                if (semaphoreAcquired && !_disposed)
                 {
                     _operationSemaphore.Release();
                 }

@@ -231,7 +231,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
                 IsLoadingConfiguration = false;
                 // Cleared even after a failure, since nothing has been edited yet at this point.
                 HasUnsavedChanges = false;
-                _operationSemaphore.Release();
+                if (!_disposed) _operationSemaphore.Release();
             }
         }
 
@@ -269,6 +269,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
                 }
                 
                 // This runs after the bounded wait, whether or not the exit message has completed.
+                // An operation still running skips its Release, because _disposed is already set.
                 _operationSemaphore?.Dispose();
             }
         }
@@ -1194,7 +1195,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
             finally
             {
                 IsLoadingConfiguration = false;
-                _operationSemaphore.Release();
+                if (!_disposed) _operationSemaphore.Release();
             }
         }
 
@@ -1277,10 +1278,11 @@ namespace DRADARIO.Plugin.V1.ViewModels
                     IsSavingConfiguration = false;
                 }
 
-                // The slot is released only if it was taken. A skipped auto-save must not release,
-                // because SemaphoreSlim throws SemaphoreFullException when Release would push the
-                // count above its maximum of 1.
-                if (semaphoreAcquired)
+                // The slot is released only if it was taken, and not once Dispose has begun, since
+                // Dispose disposes the semaphore. A skipped auto-save must not release, because
+                // SemaphoreSlim throws SemaphoreFullException when Release would push the count
+                // above its maximum of 1.
+                if (semaphoreAcquired && !_disposed)
                 {
                     _operationSemaphore.Release();
                 }
