@@ -817,7 +817,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
         /// </summary>
         private async Task AutoSaveConfigurationAsync()
         {
-            await SaveConfigurationAsync(saveToEEPROM: false, waitForSemaphore: false);
+            await SaveConfigurationAsync(saveToEEPROM: false, waitForSemaphore: true);
         }
 
         /// <summary>
@@ -853,19 +853,22 @@ namespace DRADARIO.Plugin.V1.ViewModels
                     // Temporary saves leave IsSavingConfiguration alone, so frequent auto-saves do
                     // not disable the Load and Save commands.
                     IsSavingConfiguration = true;
+                    // Cleared before the write, so an edit made while it runs sets it again.
+                    HasUnsavedChanges = false;
                 }
 
-                await _device.SetConfigurationAsync(_currentConfiguration, saveToEEPROM);
-                // This line is reached only if the device write did not throw. A failed permanent
-                // save therefore leaves unsaved changes flagged so Save stays enabled.
-                if (saveToEEPROM)
+                bool saved = await _device.SetConfigurationAsync(_currentConfiguration, saveToEEPROM);
+                // A refused or failed permanent save leaves unsaved changes flagged so Save stays
+                // enabled.
+                if (saveToEEPROM && !saved)
                 {
-                    HasUnsavedChanges = false;
+                    HasUnsavedChanges = true;
                 }
             }
             catch
             {
                 // Failed to save configuration
+                if (saveToEEPROM) HasUnsavedChanges = true;
             }
             finally
             {

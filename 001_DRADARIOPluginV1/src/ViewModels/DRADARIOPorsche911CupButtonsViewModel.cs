@@ -1210,14 +1210,13 @@ namespace DRADARIO.Plugin.V1.ViewModels
         }
 
         /// <summary>
-        /// Saves the current configuration to device RAM, skipping if another operation is running
+        /// Saves the current configuration to device RAM, after any operation that is running
         /// </summary>
         private async Task AutoSaveConfigurationAsync()
         {
-            // Does not wait: if the slot is taken, this write is dropped. The edit stays in the
-            // shared object and keeps HasUnsavedChanges set, so the next write that runs includes
-            // it.
-            await SaveConfigurationAsync(saveToEEPROM: false, waitForSemaphore: false);
+            // Waits for the slot, so the last edit always reaches the device even when it came
+            // while an earlier write was running.
+            await SaveConfigurationAsync(saveToEEPROM: false, waitForSemaphore: true);
         }
 
         /// <summary>
@@ -1249,6 +1248,8 @@ namespace DRADARIO.Plugin.V1.ViewModels
                 if (saveToEEPROM)
                 {
                     IsSavingConfiguration = true;
+                    // Cleared before the write, so an edit made while it runs sets it again.
+                    HasUnsavedChanges = false;
                 }
 
                 string saveTarget = saveToEEPROM ? "EEPROM" : "device RAM";
@@ -1256,13 +1257,13 @@ namespace DRADARIO.Plugin.V1.ViewModels
 
                 // Every save, to RAM or EEPROM, sends the same shared object that
                 // UpdateConfiguration edits.
-                await _device.SetConfigurationAsync(_currentConfiguration, saveToEEPROM);
+                bool saved = await _device.SetConfigurationAsync(_currentConfiguration, saveToEEPROM);
                 
-                if (saveToEEPROM)
+                if (saveToEEPROM && !saved)
                 {
-                    // Only a successful EEPROM write clears the flag; an exception skips this line
-                    // and leaves it set.
-                    HasUnsavedChanges = false;
+                    // Only a successful EEPROM write keeps the flag cleared; a refused write or an
+                    // exception sets it again.
+                    HasUnsavedChanges = true;
                 }
 
                 System.Diagnostics.Debug.WriteLine($"[ButtonsViewModel] Configuration saved successfully to {saveTarget}");
@@ -1270,6 +1271,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine($"[ButtonsViewModel] Error saving configuration: {ex.Message}");
+                if (saveToEEPROM) HasUnsavedChanges = true;
             }
             finally
             {

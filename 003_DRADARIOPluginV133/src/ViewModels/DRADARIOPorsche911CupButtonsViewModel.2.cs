@@ -1473,9 +1473,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
         /// </summary>
         private async Task AutoSaveConfigurationAsync()
         {
-            // Never queues. A burst of edits gives at most one write in flight, and edits that
-            // find the semaphore taken are not sent on their own.
-            await SaveConfigurationAsync(saveToEEPROM: false, waitForSemaphore: false);
+            // Queues behind the write in flight, so the last edit of a burst is always sent.
+            await SaveConfigurationAsync(saveToEEPROM: false, waitForSemaphore: true);
         }
 
         private async Task SaveConfigurationAsync(bool saveToEEPROM, bool waitForSemaphore = true)
@@ -1507,18 +1506,20 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 if (saveToEEPROM)
                 {
                     IsSavingConfiguration = true;
+                    // Cleared before the write, so an edit made while it runs sets it again.
+                    HasUnsavedChanges = false;
                 }
 
                 System.Diagnostics.Debug.WriteLine($"[Porsche Tab] {(saveToEEPROM ? "Saving" : "Auto-saving")} configuration: TopLH={_currentConfiguration.Rotaries.TopLHRotaryMode}, TopRH={_currentConfiguration.Rotaries.TopRHRotaryMode}, MDL={_currentConfiguration.Rotaries.MDLRotaryMode}, Master={_currentConfiguration.Rotaries.MasterMultiSwitch}, Clutches={_currentConfiguration.Clutches.ClutchesEnabled}, Left={_currentConfiguration.Clutches.LeftClutchMode}, Right={_currentConfiguration.Clutches.RightClutchMode}, Master={_currentConfiguration.Clutches.MasterClutch}");
                 // With saveToEEPROM true the wheel stores the settings permanently; with false it
                 // only applies them now. The same object is sent in both cases.
-                await _device.SetConfigurationAsync(_currentConfiguration, saveToEEPROM);
+                bool saved = await _device.SetConfigurationAsync(_currentConfiguration, saveToEEPROM);
                 
-                // If the send throws, the catch below runs instead, so HasUnsavedChanges stays
-                // true and Save stays available.
-                if (saveToEEPROM)
+                // If the send is refused or throws, HasUnsavedChanges is set again and Save stays
+                // available.
+                if (saveToEEPROM && !saved)
                 {
-                    HasUnsavedChanges = false;
+                    HasUnsavedChanges = true;
                 }
                 System.Diagnostics.Debug.WriteLine($"[Porsche Tab] {(saveToEEPROM ? "Configuration saved" : "Configuration auto-saved")} successfully");
             }
@@ -1526,6 +1527,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             {
                 System.Diagnostics.Debug.WriteLine($"[Porsche Tab] {(saveToEEPROM ? "Save" : "Auto-save")} configuration failed: {ex.Message}");
                 System.Diagnostics.Debug.WriteLine($"[Porsche Tab] Stack trace: {ex.StackTrace}");
+                if (saveToEEPROM) HasUnsavedChanges = true;
             }
             finally
             {

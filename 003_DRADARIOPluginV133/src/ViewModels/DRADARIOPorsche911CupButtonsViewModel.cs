@@ -1382,12 +1382,12 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
         /// <summary>
         /// Automatic save triggered by property changes - saves to device RAM only (no EEPROM).
-        /// Acquires semaphore immediately without waiting - once and done.
+        /// Waits for the semaphore, so the last edit always reaches the device.
         /// </summary>
         private async Task AutoSaveConfigurationAsync()
         {
-            // Fire-and-forget: acquires semaphore immediately, skips if busy
-            await SaveConfigurationAsync(saveToEEPROM: false, waitForSemaphore: false);
+            // Fire-and-forget: queues behind the operation that holds the semaphore
+            await SaveConfigurationAsync(saveToEEPROM: false, waitForSemaphore: true);
         }
 
         /// <summary>
@@ -1428,19 +1428,21 @@ namespace DRADARIO.Plugin.V133.ViewModels
                     // Only EEPROM saves set the saving flag, so frequent RAM auto-saves do not
                     // flicker the commands or the busy state.
                     IsSavingConfiguration = true;
+                    // Cleared before the write, so an edit made while it runs sets it again.
+                    HasUnsavedChanges = false;
                 }
 
                 string target = saveToEEPROM ? "EEPROM" : "device RAM";
                 Debug.WriteLine($"[ButtonsViewModel] Saving configuration to {target}...");
 
                 // The live configuration object is passed, the same one that setters keep editing.
-                await _device.SetConfigurationAsync(_currentConfiguration, saveToEEPROM);
+                bool saved = await _device.SetConfigurationAsync(_currentConfiguration, saveToEEPROM);
 
-                if (saveToEEPROM)
+                if (saveToEEPROM && !saved)
                 {
-                    // Only a persisted save clears the unsaved flag; a RAM save leaves it true so
-                    // the Save command stays available.
-                    HasUnsavedChanges = false;
+                    // Only a persisted save keeps the unsaved flag cleared; a refused write sets
+                    // it again so the Save command stays available.
+                    HasUnsavedChanges = true;
                 }
 
                 Debug.WriteLine($"[ButtonsViewModel] Configuration saved successfully to {target}");
@@ -1450,6 +1452,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 // Errors are logged and swallowed, so neither the command nor the unawaited
                 // auto-save task ends in an unobserved fault.
                 Debug.WriteLine($"[ButtonsViewModel] Error saving configuration: {ex.Message}");
+                if (saveToEEPROM) HasUnsavedChanges = true;
             }
             finally
             {
