@@ -55,6 +55,7 @@ namespace DRADARIO.Tests
             Assert.Equal((ClutchMode.Analog, ClutchMode.Analog, false), (vm.LeftClutchMode, vm.RightClutchMode, vm.MasterClutch));
             Assert.Contains(nameof(vm.RightClutchCanBeAnalog), raised);
             Assert.Contains(nameof(vm.LeftClutchModeText), raised);
+            Assert.Contains(nameof(vm.MasterClutchIsRH), raised);
         }
 
         [Fact]

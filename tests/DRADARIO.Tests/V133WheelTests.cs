@@ -157,6 +157,26 @@ namespace DRADARIO.Tests
         }
 
         [Fact]
+        public async Task ButtonsPageAnnouncesWhatItsLoadShows()
+        {
+            _device.Connect();
+            var config = new DRADARIOPorscheConfiguration();
+            config.Clutches.ClutchesEnabled = true;
+            config.Clutches.MasterClutch = true;
+            await _device.SetConfigurationAsync(config);
+            var page = new DRADARIO.Plugin.V133.ViewModels.DRADARIOPorsche911CupButtonsViewModel(_device, new DRADARIO.Plugin.V133.DRADARIOPluginSettings());
+            var raised = new List<string>();
+            page.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+            for (int i = 0; i < 100 && page.IsLoadingConfiguration; i++)
+                await Task.Delay(50);
+            Assert.True(page.MasterClutchIsRH);
+            Assert.Contains(nameof(page.MasterClutchIsRH), raised);
+            Assert.Contains(nameof(page.ShowBackImageWithClutch), raised);
+            Assert.Contains(nameof(page.IsBusy), raised);
+            page.Dispose();
+        }
+
+        [Fact]
         public void ManagerPresenceCheckSeesOnlyItsWheel()
         {
             var check = typeof(HIDDeviceManager).GetMethod("GetAvailableDeviceTypes", BindingFlags.NonPublic | BindingFlags.Instance);

@@ -478,7 +478,10 @@ namespace DRADARIO.Plugin.V1.ViewModels
         public bool IsLoadingConfiguration
         {
             get => _isLoadingConfiguration;
-            private set => SetProperty(ref _isLoadingConfiguration, value);
+            private set
+            {
+                if (SetProperty(ref _isLoadingConfiguration, value)) OnPropertyChanged(nameof(IsBusy));
+            }
         }
 
         public bool IsSavingConfiguration
@@ -488,6 +491,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
             {
                 if (SetProperty(ref _isSavingConfiguration, value))
                 {
+                    OnPropertyChanged(nameof(IsBusy));
                     // Refreshing command states lets the Load and Save buttons re-evaluate their
                     // CanExecute, which both read IsSavingConfiguration.
                     CommandHelper.RefreshCommandStates();
@@ -607,6 +611,10 @@ namespace DRADARIO.Plugin.V1.ViewModels
                 OnPropertyChanged(nameof(RightClutchShowAdvanced));
                 
                 OnPropertyChanged(nameof(MasterClutch));
+                OnPropertyChanged(nameof(LeftClutchModeText));
+                OnPropertyChanged(nameof(RightClutchModeText));
+                OnPropertyChanged(nameof(LeftClutchCanBeAnalog));
+                OnPropertyChanged(nameof(RightClutchCanBeAnalog));
             }
             
             UpdateConfiguration();
@@ -980,8 +988,8 @@ namespace DRADARIO.Plugin.V1.ViewModels
             if (parameter is string selection)
             {
                 SelectedInput = selection;
-                OnPropertyChanged(SelectedInput);
-                OnPropertyChanged(SelectedInputText);
+                OnPropertyChanged(nameof(SelectedInput));
+                OnPropertyChanged(nameof(SelectedInputText));
             }
         }
 

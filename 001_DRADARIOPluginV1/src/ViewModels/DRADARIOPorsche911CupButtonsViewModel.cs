@@ -751,7 +751,10 @@ namespace DRADARIO.Plugin.V1.ViewModels
             get => _isLoadingConfiguration;
             // UpdateConfiguration also reads this as its suppression flag, so setting it true
             // blocks device writes from setters.
-            private set => SetProperty(ref _isLoadingConfiguration, value);
+            private set
+            {
+                if (SetProperty(ref _isLoadingConfiguration, value)) OnPropertyChanged(nameof(IsBusy));
+            }
         }
 
         public bool IsSavingConfiguration
@@ -761,6 +764,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
             {
                 if (SetProperty(ref _isSavingConfiguration, value))
                 {
+                    OnPropertyChanged(nameof(IsBusy));
                     // Both commands' can-execute lambdas read this flag, so their states are
                     // refreshed whenever it flips.
                     CommandHelper.RefreshCommandStates();

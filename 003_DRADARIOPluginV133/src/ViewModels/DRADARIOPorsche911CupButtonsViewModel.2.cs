@@ -1014,7 +1014,10 @@ namespace DRADARIO.Plugin.V133.ViewModels
         public bool IsLoadingConfiguration
         {
             get => _isLoadingConfiguration;
-            private set => SetProperty(ref _isLoadingConfiguration, value);
+            private set
+            {
+                if (SetProperty(ref _isLoadingConfiguration, value)) OnPropertyChanged(nameof(IsBusy));
+            }
         }
 
         public bool IsSavingConfiguration
@@ -1028,6 +1031,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 {
                     // Refresh command states when IsSavingConfiguration changes
                     // This ensures buttons are properly enabled/disabled
+                    OnPropertyChanged(nameof(IsBusy));
                     DRADARIO.Plugin.V133.Common.Utilities.CommandHelper.RefreshCommandStates();
                 }
             }
@@ -1325,6 +1329,12 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 OnPropertyChanged(nameof(RightClutchIsSmart));
                 OnPropertyChanged(nameof(RightClutchShowAdvanced));
                 OnPropertyChanged(nameof(MasterClutch));
+                OnPropertyChanged(nameof(MasterClutchIsLH));
+                OnPropertyChanged(nameof(MasterClutchIsRH));
+                OnPropertyChanged(nameof(LeftClutchModeText));
+                OnPropertyChanged(nameof(RightClutchModeText));
+                OnPropertyChanged(nameof(LeftClutchCanBeAnalog));
+                OnPropertyChanged(nameof(RightClutchCanBeAnalog));
             }
             UpdateConfiguration();
         }
@@ -1643,6 +1653,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
             // Clutches
             OnPropertyChanged(nameof(ClutchesEnabled));
+            OnPropertyChanged(nameof(ShowBackImageWithClutch));
+            OnPropertyChanged(nameof(ShowBackImageWithoutClutch));
             // A load can change the clutch flag without passing through SetClutchesEnabled, so
             // settings listeners are told here as well.
             Settings?.NotifyPorscheClutchesEnabledChanged();
@@ -1663,6 +1675,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
             OnPropertyChanged(nameof(LeftClutchButtonActivationValue));
             OnPropertyChanged(nameof(RightClutchButtonActivationValue));
             OnPropertyChanged(nameof(MasterClutch));
+            OnPropertyChanged(nameof(MasterClutchIsLH));
+            OnPropertyChanged(nameof(MasterClutchIsRH));
             OnPropertyChanged(nameof(BitingPoint));
 
             OnPropertyChanged(nameof(HasConfiguration));

@@ -908,7 +908,10 @@ namespace DRADARIO.Plugin.V133.ViewModels
         {
             get => _isLoadingConfiguration;
             // A private setter: only the load and initialization paths change this flag.
-            private set => SetProperty(ref _isLoadingConfiguration, value);
+            private set
+            {
+                if (SetProperty(ref _isLoadingConfiguration, value)) OnPropertyChanged(nameof(IsBusy));
+            }
         }
 
         public bool IsSavingConfiguration
@@ -920,6 +923,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 {
                     // Re-evaluates the Load and Save command canExecute checks, which both read
                     // this flag.
+                    OnPropertyChanged(nameof(IsBusy));
                     CommandHelper.RefreshCommandStates();
                 }
             }
@@ -1216,6 +1220,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 OnPropertyChanged(nameof(RightClutchIsSmart));
                 OnPropertyChanged(nameof(RightClutchShowAdvanced));
                 OnPropertyChanged(nameof(MasterClutch));
+                OnPropertyChanged(nameof(MasterClutchIsLH));
+                OnPropertyChanged(nameof(MasterClutchIsRH));
                 OnPropertyChanged(nameof(LeftClutchModeText));
                 OnPropertyChanged(nameof(RightClutchModeText));
                 OnPropertyChanged(nameof(LeftClutchCanBeAnalog));
@@ -1576,6 +1582,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
             // Clutch properties (all at once)
             OnPropertyChanged(nameof(ClutchesEnabled));
+            OnPropertyChanged(nameof(ShowBackImageWithClutch));
+            OnPropertyChanged(nameof(ShowBackImageWithoutClutch));
             // Settings is told here as well, since the load bypassed SetClutchesEnabled.
             Settings?.NotifyPorscheClutchesEnabledChanged();
             OnPropertyChanged(nameof(LeftClutchMode));
@@ -1596,6 +1604,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
             OnPropertyChanged(nameof(LeftClutchButtonActivationValue));
             OnPropertyChanged(nameof(RightClutchButtonActivationValue));
             OnPropertyChanged(nameof(MasterClutch));
+            OnPropertyChanged(nameof(MasterClutchIsLH));
+            OnPropertyChanged(nameof(MasterClutchIsRH));
             OnPropertyChanged(nameof(BitingPoint));
 
             // Configuration state
