@@ -165,6 +165,8 @@ namespace DRADARIO.Plugin.V1.Services
                 if (vIndex == -1) return null;
 
                 var versionPart = versionString.Substring(vIndex + 2);
+                // A plain integer such as "155" becomes 155.0, which Version cannot parse alone.
+                if (int.TryParse(versionPart, out int number)) return new Version(number, 0);
                 return new Version(versionPart);
             }
             catch
