@@ -59,7 +59,7 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
         /// <c>_encoderMagicFlags</c>; -1 means the UI rotary has no slot.
         /// </summary>
         private static readonly int[] EncoderSlotForUiRotary = new[]
-        { 4, -1, 5, -1, 0, 1, 2, 3, -1, -1 };
+        { 4, 1, 5, 3, 0, 1, 2, 3, -1, -1 };
 
         /// <summary>
         /// Map from UI encoder index to the gray/switch mode entry in
@@ -878,7 +878,10 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
         public bool IsLoadingConfiguration
         {
             get => _isLoadingConfiguration;
-            private set => SetProperty(ref _isLoadingConfiguration, value);
+            private set
+            {
+                if (SetProperty(ref _isLoadingConfiguration, value)) OnPropertyChanged(nameof(IsBusy));
+            }
         }
 
         public bool IsSavingConfiguration
@@ -890,6 +893,7 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
                 // persistent save starts or ends.
                 if (SetProperty(ref _isSavingConfiguration, value))
                 {
+                    OnPropertyChanged(nameof(IsBusy));
                     CommandHelper.RefreshCommandStates();
                 }
             }
@@ -1234,7 +1238,13 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
                 OnPropertyChanged(nameof(RightClutchIsSmart));
                 OnPropertyChanged(nameof(RightClutchShowAdvanced));
                 OnPropertyChanged(nameof(MasterClutch));
+                OnPropertyChanged(nameof(MasterClutchIsLH));
+                OnPropertyChanged(nameof(MasterClutchIsRH));
             }
+            OnPropertyChanged(nameof(LeftClutchModeText));
+            OnPropertyChanged(nameof(RightClutchModeText));
+            OnPropertyChanged(nameof(LeftClutchCanBeAnalog));
+            OnPropertyChanged(nameof(RightClutchCanBeAnalog));
             // Sends the reset modes to the wheel immediately.
             UpdateConfiguration();
         }
@@ -1326,19 +1336,9 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
                 _currentConfiguration.Rotaries.MDLRotaryMode = _mdlRotaryMode;
                 _currentConfiguration.Rotaries.MasterMultiSwitch = _masterMultiSwitch;
                 _currentConfiguration.Rotaries.MdlSuppressButtons = _mdlSuppressButtons;
-                // MdlAsEncoder is always sent as true.
-                _mdlAsEncoder = true;
                 _currentConfiguration.Rotaries.MdlAsEncoder = _mdlAsEncoder;
                 
                 // Update clutch configuration
-                // When clutches are enabled, force both clutches to button mode.
-                if (_clutchesEnabled)
-                {
-                    // The fields are changed without notifications. As a result, Analog or Smart
-                    // only reach the configuration while clutches are disabled.
-                    _leftClutchMode = ClutchMode.Button;
-                    _rightClutchMode = ClutchMode.Button;
-                }
                 _currentConfiguration.Clutches.ClutchesEnabled = _clutchesEnabled;
                 _currentConfiguration.Clutches.LeftClutchMode = _leftClutchMode;
                 _currentConfiguration.Clutches.RightClutchMode = _rightClutchMode;
@@ -1350,8 +1350,8 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
                 Settings.PorscheCurrentConfiguration = _currentConfiguration;
 
                 // Marked pending even though the live push applies the change. Only a persistent
-                // save clears it. The push tries the semaphore without waiting, so if another
-                // operation holds it, this change goes out with the next change or save.
+                // save clears it. The push waits for the semaphore, so if another operation holds
+                // it, this change goes out once that operation ends.
                 HasUnsavedChanges = true;
                 
                 // Auto-save when changes occur (without EEPROM save)
@@ -1403,9 +1403,8 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
 
         private async Task AutoSaveConfigurationAsync()
         {
-            // A live push only. It is dropped rather than queued when another operation holds the
-            // semaphore.
-            await SaveConfigurationAsync(false, false);
+            // A live push only. It is queued behind any operation that holds the semaphore.
+            await SaveConfigurationAsync(false, true);
         }
 
         private async Task SaveConfigurationAsync(bool saveToEEPROM, bool waitForSemaphore = true)
@@ -1439,23 +1438,25 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
                     // Only persistent saves raise IsSavingConfiguration, so live pushes do not
                     // toggle the command states on every edit.
                     IsSavingConfiguration = true;
+                    // Cleared before the write, so an edit made while it runs sets it again.
+                    HasUnsavedChanges = false;
                 }
 
                 // Tell the device whether the configuration should persist (EEPROM)
                 // or just live-update the wheel.
-                await _device.SetConfigurationAsync(_currentConfiguration, saveToEEPROM);
+                bool saved = await _device.SetConfigurationAsync(_currentConfiguration, saveToEEPROM);
                 
-                // A failed send throws past this point, so pending changes stay marked after a
-                // failure.
-                if (saveToEEPROM)
+                // A refused or failed send marks the changes pending again.
+                if (saveToEEPROM && !saved)
                 {
-                    HasUnsavedChanges = false;
+                    HasUnsavedChanges = true;
                 }
             }
             catch (Exception ex)
             {
                 // Log error but don't show to user for auto-save
                 System.Diagnostics.Debug.WriteLine($"[DRADARIO Porsche Buttons] Error {(saveToEEPROM ? "saving" : "auto-saving")} configuration: {ex.Message}");
+                if (saveToEEPROM) HasUnsavedChanges = true;
             }
             finally
             {
@@ -1605,6 +1606,8 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
             OnPropertyChanged(nameof(LeftClutchButtonActivationValue));
             OnPropertyChanged(nameof(RightClutchButtonActivationValue));
             OnPropertyChanged(nameof(MasterClutch));
+            OnPropertyChanged(nameof(MasterClutchIsLH));
+            OnPropertyChanged(nameof(MasterClutchIsRH));
             OnPropertyChanged(nameof(BitingPoint));
             OnPropertyChanged(nameof(HasConfiguration));
         }
