@@ -2,9 +2,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using DRADARIO.Plugin.V133;
 using DRADARIO.Plugin.V133.HID;
 using DRADARIO.Plugin.V133.HID.Commands;
 using DRADARIO.Plugin.V133.HID.Types;
+using DRADARIO.Plugin.V133.ViewModels;
 using DRADARIO.Stubs;
 using Xunit;
 
@@ -93,6 +95,25 @@ namespace DRADARIO.Tests
             Assert.True(await _device.SaveClutchCalibrationAsync());
             Assert.Equal(new[] { 200, 1200, 900, 3100 }, _wheel.SavedCalibration);
             Assert.Equal(DeviceState.Connected, _device.CurrentState);
+        }
+
+        [Fact]
+        public async Task ClutchPageCanStartAgainAfterTheSaveFails()
+        {
+            _device.Connect();
+            var page = new DRADARIOPorsche911CupClutchViewModel(_device, new DRADARIOPluginSettings());
+            page.StartCalibrationCommand.Execute(null);
+            for (int i = 0; i < 100 && _wheel.CalibrationState != 1; i++) await Task.Delay(10);
+            page.FinishCalibrationCommand.Execute(null);
+            for (int i = 0; i < 100 && _wheel.CalibrationState != 2; i++) await Task.Delay(10);
+            _device.Disconnect(); // the wheel goes before the save that follows the finish
+            for (int i = 0; i < 100 && (page.CalibrationState != ClutchCalibrationState.Done || page.IsBusy); i++)
+                await Task.Delay(20);
+
+            Assert.Equal(ClutchCalibrationState.Done, page.CalibrationState);
+            Assert.Null(_wheel.SavedCalibration);
+            Assert.True(page.StartCalibrationCommand.CanExecute(null));
+            page.Dispose();
         }
 
         [Fact]

@@ -71,8 +71,9 @@ namespace DRADARIO.Plugin.V1.ViewModels
 
         private void CreateButtonsViewModel(IHIDDevice device)
         {
-            // Disposes the previous child before a new one replaces it.
+            // Disposes and clears the previous child; only a supported device gets a new one.
             ButtonsViewModel?.Dispose();
+            ButtonsViewModel = null;
             
             if (device is DRADARIOPorsche911CupDevice porscheDevice)
             {

@@ -68,8 +68,9 @@ namespace DRADARIO.Plugin.V1.ViewModels
 
         private void CreateClutchViewModel(IHIDDevice device)
         {
-            // Disposes the previous child before a new one replaces it.
+            // Disposes and clears the previous child; only a supported device gets a new one.
             ClutchViewModel?.Dispose();
+            ClutchViewModel = null;
             
             if (device is DRADARIOPorsche911CupDevice porscheDevice)
             {

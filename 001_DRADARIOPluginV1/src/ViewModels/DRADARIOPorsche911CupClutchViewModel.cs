@@ -9,8 +9,8 @@ namespace DRADARIO.Plugin.V1.ViewModels
 {
     /// <summary>
     /// Drives clutch calibration for one wheel: Idle, then Active while the device reports live
-    /// readings, then Done for a moment before going back to Idle. Start is enabled only in Idle,
-    /// and Finish only in Active.
+    /// readings, then Done for a moment before going back to Idle. Start is enabled whenever the
+    /// state is not Active, and Finish only in Active.
     /// </summary>
     public class DRADARIOPorsche911CupClutchViewModel : ViewModelBase
     {
@@ -26,6 +26,10 @@ namespace DRADARIO.Plugin.V1.ViewModels
         private int _rightRaw;
         private bool _disposed = false;
         private bool _isBusy = false;
+        /// <summary>
+        /// 1 while a poll read is running, so a slow read is never overlapped by the next tick.
+        /// </summary>
+        private int _pollInFlight;
         private ClutchCalibrationState _calibrationState;
         /// <summary>
         /// Lets only one start or finish run at a time, so their device calls never overlap.
@@ -199,7 +203,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
 
                 var success = await _device.StartClutchCalibrationAsync();
 
-                // If the device refuses, the state stays Idle and no polling starts.
+                // If the device refuses, the state stays as it was and no polling starts.
                 if (success)
                 {
                     CalibrationState = ClutchCalibrationState.Active;
@@ -218,13 +222,15 @@ namespace DRADARIO.Plugin.V1.ViewModels
             finally
             {
                 IsBusy = false;
-                _operationSemaphore.Release();
+                if (!_disposed)
+                    _operationSemaphore.Release();
             }
         }
 
         private bool CanExecuteStartCalibration()
         {
-            return CalibrationState == ClutchCalibrationState.Idle && !IsBusy;
+            // Done also allows a new run, so a failed save does not block calibration for good.
+            return CalibrationState != ClutchCalibrationState.Active && !IsBusy;
         }
 
         private async Task ExecuteFinishCalibrationAsync()
@@ -271,7 +277,8 @@ namespace DRADARIO.Plugin.V1.ViewModels
             finally
             {
                 IsBusy = false;
-                _operationSemaphore.Release();
+                if (!_disposed)
+                    _operationSemaphore.Release();
             }
         }
 
@@ -311,8 +318,9 @@ namespace DRADARIO.Plugin.V1.ViewModels
         /// </summary>
         private async void OnCalibrationTimerTick(object sender, ElapsedEventArgs e)
         {
-            // Skips the poll while start or finish holds the device.
+            // Skips the poll while start or finish holds the device, or while the last read runs.
             if (!IsCalibrating || IsBusy) return;
+            if (System.Threading.Interlocked.Exchange(ref _pollInFlight, 1) == 1) return;
 
             try
             {
@@ -322,6 +330,8 @@ namespace DRADARIO.Plugin.V1.ViewModels
                     // Update on UI
                     System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                     {
+                        // A read that returns after finish stopped polling is dropped.
+                        if (!IsCalibrating) return;
                         LeftClutchMin = calibData.LeftMin;
                         LeftClutchMax = calibData.LeftMax;
                         LeftClutchCurrent = calibData.LeftRaw;
@@ -337,6 +347,10 @@ namespace DRADARIO.Plugin.V1.ViewModels
             {
                 // Ignore timer errors
             }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _pollInFlight, 0);
+            }
         }
 
         public override void Dispose()
@@ -346,9 +360,10 @@ namespace DRADARIO.Plugin.V1.ViewModels
             {
                 try
                 {
-                    // Asks the device to leave calibration mode before the timer and semaphore are
-                    // released.
-                    _device.FinishClutchCalibrationAsync();
+                    // Asks a device still in calibration mode to leave it before the timer and
+                    // semaphore are released.
+                    if (_device.CurrentState == DeviceState.Calibrating)
+                        _device.FinishClutchCalibrationAsync();
                 }
                 catch (Exception)
                 {

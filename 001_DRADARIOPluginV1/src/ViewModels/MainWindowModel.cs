@@ -396,6 +396,8 @@ namespace DRADARIO.Plugin.V1.ViewModels
             {
                 if (disposing)
                 {
+                    // The page drops its manager subscriptions, as on navigation.
+                    _currentViewModel?.Dispose();
                     Shutdown();
                 }
 

@@ -90,6 +90,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             // Devices of any type other than the cases below match nothing and get no new inner
             // view model.
             ButtonsViewModel?.Dispose();
+            ButtonsViewModel = null;
 
             // Route to the correct ViewModel based on device type
             switch (device)

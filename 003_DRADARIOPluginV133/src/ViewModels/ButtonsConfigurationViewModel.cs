@@ -87,6 +87,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
         private void CreateButtonsViewModel(IHIDDevice device)
         {
             ButtonsViewModel?.Dispose();
+            ButtonsViewModel = null;
 
             // Only a DRADARIOPorsche911CupDevice gets a buttons view model.
             if (device is DRADARIOPorsche911CupDevice porscheDevice)

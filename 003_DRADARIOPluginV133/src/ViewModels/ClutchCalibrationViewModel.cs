@@ -70,6 +70,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
         private void CreateClutchViewModel(IHIDDevice device)
         {
             ClutchViewModel?.Dispose();
+            ClutchViewModel = null;
             
             if (device is DRADARIOPorsche911CupDevice porscheDevice)
             {

@@ -42,6 +42,10 @@ namespace DRADARIO.Plugin.V133.ViewModels
         private bool _disposed = false;
         private bool _isBusy = false;
         /// <summary>
+        /// 1 while a poll read is running, so a slow read is never overlapped by the next tick.
+        /// </summary>
+        private int _pollInFlight;
+        /// <summary>
         /// The timer tick overwrites this with the state the device reports, so it can change
         /// without either command running.
         /// </summary>
@@ -114,7 +118,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
         /// <summary>
         /// A change re-raises both text properties, which are computed from this value, and
-        /// refreshes command states, since start needs Idle and finish needs Active.
+        /// refreshes command states, since start needs a state other than Active and finish needs
+        /// Active.
         /// </summary>
         public ClutchCalibrationState CalibrationState
         {
@@ -226,17 +231,17 @@ namespace DRADARIO.Plugin.V133.ViewModels
             finally
             {
                 IsBusy = false;
-                _operationSemaphore.Release();
+                if (!_disposed) _operationSemaphore.Release();
             }
         }
 
         /// <summary>
-        /// Enabled only from Idle with no operation in flight; after a failed save the state stays
-        /// Done, so this returns false.
+        /// Enabled outside Active with no operation in flight; after a failed save the state stays
+        /// Done, and a new run can still start from there.
         /// </summary>
         private bool CanExecuteStartCalibration()
         {
-            return CalibrationState == ClutchCalibrationState.Idle && !IsBusy;
+            return CalibrationState != ClutchCalibrationState.Active && !IsBusy;
         }
 
         /// <summary>
@@ -303,7 +308,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             finally
             {
                 IsBusy = false;
-                _operationSemaphore.Release();
+                if (!_disposed) _operationSemaphore.Release();
             }
         }
 
@@ -344,13 +349,14 @@ namespace DRADARIO.Plugin.V133.ViewModels
         }
 
         /// <summary>
-        /// Skips the read when not calibrating or while a start or finish has IsBusy set, so
-        /// polling does not overlap those device calls. Writes go through the UI dispatcher because
-        /// this runs on a timer thread; a null result is ignored.
+        /// Skips the read when not calibrating, while a start or finish has IsBusy set, or while
+        /// the previous read still runs, so polling does not overlap those device calls. Writes go
+        /// through the UI dispatcher because this runs on a timer thread; a null result is ignored.
         /// </summary>
         private async void OnCalibrationTimerTick(object sender, ElapsedEventArgs e)
         {
             if (!IsCalibrating || IsBusy) return;
+            if (Interlocked.Exchange(ref _pollInFlight, 1) == 1) return;
 
             try
             {
@@ -360,6 +366,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 {
                     System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                     {
+                        // A read that returns after finish stopped polling is dropped.
+                        if (!IsCalibrating) return;
                         LeftClutchMin = calibData.LeftMin;
                         LeftClutchMax = calibData.LeftMax;
                         LeftClutchCurrent = calibData.LeftRaw;
@@ -378,11 +386,15 @@ namespace DRADARIO.Plugin.V133.ViewModels
             {
                 Debug.WriteLine($"[ClutchViewModel] Error polling calibration data: {ex.Message}");
             }
+            finally
+            {
+                Interlocked.Exchange(ref _pollInFlight, 0);
+            }
         }
 
         /// <summary>
-        /// Guarded by _disposed so it runs once: it asks the device to leave calibration mode, then
-        /// stops and releases the timer and the semaphore.
+        /// Guarded by _disposed so it runs once: it asks the device to leave calibration mode if it
+        /// is still in it, then stops and releases the timer and the semaphore.
         /// </summary>
         public override void Dispose()
         {
@@ -391,7 +403,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 // Ensure we exit calibration mode if active
                 try
                 {
-                    _device.FinishClutchCalibrationAsync();
+                    if (_device.CurrentState == DeviceState.Calibrating)
+                        _device.FinishClutchCalibrationAsync();
                 }
                 catch (Exception ex)
                 {

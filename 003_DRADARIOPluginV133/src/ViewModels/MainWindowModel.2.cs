@@ -145,8 +145,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 LoadDeviceConfigurationAsync();
             });
 
-            // Restart polling if user is still on the Device Informations page
-            if (_currentViewModel is DeviceInformationsViewModel)
+            // Restart polling if user is still on the Device Informations page of a shown panel
+            if (_currentViewModel is DeviceInformationsViewModel && _routerPanelVisible)
             {
                 _diagnosticsTimer?.Start();
             }
@@ -545,6 +545,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             {
                 if (disposing)
                 {
+                    _currentViewModel?.Dispose();
                     Shutdown();
                 }
                 _disposed = true;

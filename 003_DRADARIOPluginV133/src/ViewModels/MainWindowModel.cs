@@ -167,7 +167,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             await UnlockDeviceIfNeededAsync(device);
 
             // The timer is stopped before the bridge attach and the reloads, and is restarted
-            // below only if the Device Information view is current.
+            // below only if the Device Information view is current and the router panel shown.
             _diagnosticsTimer?.Stop();
 
             AttachDelegate();
@@ -183,8 +183,9 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 LoadDeviceConfigurationAsync();
             });
 
-            // Start polling immediately if the Device Information tab is already on screen.
-            if (_currentViewModel is DeviceInformationsViewModel)
+            // Start polling immediately if the Device Information tab is already on screen and
+            // the router panel is shown.
+            if (_currentViewModel is DeviceInformationsViewModel && _routerPanelVisible)
                 _diagnosticsTimer?.Start();
         }
 
@@ -648,6 +649,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             {
                 if (disposing)
                 {
+                    _currentViewModel?.Dispose();
                     Shutdown();
                 }
 
