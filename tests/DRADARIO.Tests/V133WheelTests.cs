@@ -185,7 +185,7 @@ namespace DRADARIO.Tests
             config.Clutches.ClutchesEnabled = true;
             config.Clutches.MasterClutch = true;
             await _device.SetConfigurationAsync(config);
-            var page = new DRADARIO.Plugin.V133.ViewModels.DRADARIOPorsche911CupButtonsViewModel(_device, new DRADARIO.Plugin.V133.DRADARIOPluginSettings());
+            var page = new DRADARIOPorsche911CupButtonsViewModel(_device, new DRADARIOPluginSettings());
             var raised = new List<string>();
             page.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
             for (int i = 0; i < 100 && page.IsLoadingConfiguration; i++)

@@ -144,7 +144,7 @@ namespace DRADARIO.Tests
         public async Task ButtonsPageClosedDuringAReloadLetsTheReloadEnd()
         {
             _device.Connect();
-            var page = new DRADARIO.Plugin.V1.ViewModels.DRADARIOPorsche911CupButtonsViewModel(_device, new DRADARIO.Plugin.V1.DRADARIOPluginSettings());
+            var page = new DRADARIOPorsche911CupButtonsViewModel(_device, new DRADARIOPluginSettings());
             for (int i = 0; i < 100 && page.IsLoadingConfiguration; i++)
                 await Task.Delay(50);
             _wheel.Answers = false;
