@@ -167,7 +167,7 @@ namespace DRADARIO.Plugin
 
             // Wire the bridges that let the loader reach into SimHub's
             // generic settings + delegate registry without the loader
-            // itself needing those assembly references yet.
+            // itself calling SimHub's generic extension methods.
             var settingsBridge = new RouterSettingsBridge
             {
                 Read = (key, defaultFactory) =>
@@ -287,8 +287,8 @@ namespace DRADARIO.Plugin
             _extensionMethodsResolved = true;
 
             // Scans every type in the assembly that defines IPlugin.
-            var extType = typeof(IPlugin).Assembly.GetTypes();
-            foreach (var t in extType)
+            var types = typeof(IPlugin).Assembly.GetTypes();
+            foreach (var t in types)
             {
                 if (!t.IsAbstract || !t.IsSealed) continue; // static classes are abstract sealed in IL
                 foreach (var m in t.GetMethods(BindingFlags.Public | BindingFlags.Static))
@@ -347,8 +347,7 @@ namespace DRADARIO.Plugin
             // other than T; T is always taken from that same factory's result or type.
             Func<T> typedDefault = () => (T)defaultFactory();
             // Static extension method: null target, with the router passed as the first argument.
-            var result = closed.Invoke(null, new object[] { this, key, typedDefault });
-            return result;
+            return closed.Invoke(null, new object[] { this, key, typedDefault });
         }
 
         private void SaveGeneric<T>(string key, object value)
@@ -418,8 +417,8 @@ namespace DRADARIO.Plugin
         {
             // Invokes the source closure and converts its result to
             // propType; .Compile yields a Func<propType>.
-            var call = Expression.Constant(source);
-            var invoke = Expression.Call(call,
+            var sourceConstant = Expression.Constant(source);
+            var invoke = Expression.Call(sourceConstant,
                 typeof(Func<object>).GetMethod("Invoke"));
             // Expression.Convert unboxes value types. A null from the source for a value-type
             // propType, or a value of another type, throws when the delegate is read, not when it

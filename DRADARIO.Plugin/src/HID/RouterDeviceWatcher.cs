@@ -89,7 +89,7 @@ namespace DRADARIO.Plugin.HID
             // Build a (VID<<16 | PID) -> HidDevice map once per tick so the per-row
             // lookup is O(1) instead of O(rows × devices). The pid fits in 16 bits by
             // spec, so this packing is loss-free.
-            var byPid = new Dictionary<int, HidDevice>();
+            var byVidPid = new Dictionary<int, HidDevice>();
             foreach (var d in devices)
             {
                 int key;
@@ -100,13 +100,13 @@ namespace DRADARIO.Plugin.HID
                 // When several HID interfaces share a VID/PID, the first one enumerated wins and
                 // its serial is shown. Example: vendor 0x1234, product 0x5678 packs to key
                 // 0x12345678.
-                if (!byPid.ContainsKey(key)) byPid[key] = d;
+                if (!byVidPid.ContainsKey(key)) byVidPid[key] = d;
             }
 
             foreach (var row in _rows)
             {
                 int key = (row.VendorId << 16) | (row.ProductId & 0xFFFF);
-                bool connected = byPid.TryGetValue(key, out HidDevice hid);
+                bool connected = byVidPid.TryGetValue(key, out HidDevice hid);
 
                 // "—" is the placeholder shown when a device is disconnected, its serial read
                 // fails, or the serial is null or blank.
