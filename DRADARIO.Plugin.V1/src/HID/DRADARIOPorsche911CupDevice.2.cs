@@ -60,8 +60,7 @@ namespace DRADARIO.Plugin.V1.HID
             try
             {
                 CurrentState = DeviceState.Connecting;
-                var deviceList = DeviceList.Local;
-                var device = deviceList.GetHidDevices(VendorId, ProductId)
+                var device = DeviceList.Local.GetHidDevices(VendorId, ProductId)
                     .FirstOrDefault(d =>
                     {
                         // A descriptor that fails to read or parse counts as no match, so one bad
@@ -603,8 +602,8 @@ namespace DRADARIO.Plugin.V1.HID
             report[27] = (byte)config.Clutches.RightClutchMode;
             // The byte cast keeps only the low 8 bits in an unchecked context. For example, an
             // activation value of 300 is sent as 44.
-            report[28] = (byte)((int)config.Clutches.LeftClutchButtonActivationValue);
-            report[29] = (byte)((int)config.Clutches.RightClutchButtonActivationValue);
+            report[28] = (byte)config.Clutches.LeftClutchButtonActivationValue;
+            report[29] = (byte)config.Clutches.RightClutchButtonActivationValue;
             report[30] = config.Clutches.MasterClutch ? (byte)0x01 : (byte)0x00;
             // The same 8-bit truncation applies to BitingPoint.
             report[31] = (byte)config.Clutches.BitingPoint;

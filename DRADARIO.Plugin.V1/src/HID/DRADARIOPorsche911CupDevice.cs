@@ -152,10 +152,6 @@ namespace DRADARIO.Plugin.V1.HID
 
         // Top-level collection identifying usage criteria (independent of generated ID)
         private const int USAGE_PAGE = 0xFF00;  // 65280
-        /// <summary>
-        /// Connect compares against literals with these same values, so changing a constant here
-        /// alone does not change which interface is picked.
-        /// </summary>
         private const int USAGE = 0x77;         // 119
 
         /// <summary>
@@ -183,7 +179,7 @@ namespace DRADARIO.Plugin.V1.HID
                             var desc = d.GetReportDescriptor();
                             // Match usage page 0xFF00 with usage 0x77
                             return desc.DeviceItems.Any(col =>
-                                col.Usages.GetAllValues().Any(u => ((u >> 16) & 0xFFFF) == 0xFF00 && (u & 0xFFFF) == 0x77)
+                                col.Usages.GetAllValues().Any(u => ((u >> 16) & 0xFFFF) == USAGE_PAGE && (u & 0xFFFF) == USAGE)
                             );
                         }
                         catch
