@@ -293,16 +293,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
         {
             try
             {
-                var eepromSuccess = await _device.SaveClutchCalibrationAsync();
-
-                if (eepromSuccess)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
-                }
+                return await _device.SaveClutchCalibrationAsync();
             }
             catch (Exception)
             {
