@@ -44,7 +44,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
 
         /// <summary>
         /// Only one of tab initialisation, device load or device save runs at a time. Auto-saves
-        /// never wait for it: if it is taken, the auto-save is dropped rather than queued.
+        /// wait for it as well.
         /// </summary>
         private readonly System.Threading.SemaphoreSlim _operationSemaphore = new System.Threading.SemaphoreSlim(1, 1);
         private string _selectedInput = string.Empty;
@@ -775,8 +775,8 @@ namespace DRADARIO.Plugin.V1.ViewModels
                 // clears it.
                 HasUnsavedChanges = true;
 
-                // Not awaited. If another operation holds the semaphore, this write is skipped and
-                // the device keeps its older temporary settings until the next edit.
+                // Not awaited. If another operation holds the semaphore, this write is sent once
+                // that operation ends.
                 _ = AutoSaveConfigurationAsync();
             }
         }

@@ -5,7 +5,7 @@
  * goes through UpdateConfiguration. That method writes all fields back into one shared
  * configuration object and starts a RAM write without awaiting it. The save command writes that
  * same object to EEPROM. A single-slot semaphore keeps initialization, reloads and EEPROM saves
- * from overlapping, and a RAM write that finds the slot taken is dropped rather than queued.
+ * from overlapping, and a RAM write waits for the slot when it is taken.
  */
 using System;
 using System.Windows;
@@ -1285,7 +1285,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
                 }
 
                 // The slot is released only if it was taken, and not once Dispose has begun, since
-                // Dispose disposes the semaphore. A skipped auto-save must not release, because
+                // Dispose disposes the semaphore. A save that did not take it must not release, because
                 // SemaphoreSlim throws SemaphoreFullException when Release would push the count
                 // above its maximum of 1.
                 if (semaphoreAcquired && !_disposed)
