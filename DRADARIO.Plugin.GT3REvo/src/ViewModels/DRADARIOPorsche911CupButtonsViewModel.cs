@@ -18,8 +18,8 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
         private readonly DRADARIOPorsche911CupDevice _device;
         private bool _disposed;
         /// <summary>
-        /// Gates device operations one at a time. Load, manual save and initialisation wait for it.
-        /// Live pushes only try it and give up when it is taken.
+        /// Gates device operations one at a time. Load, manual save, initialisation and live pushes
+        /// wait for it.
         /// </summary>
         private readonly SemaphoreSlim _operationSemaphore = new SemaphoreSlim(1, 1);
         private string _selectedInput = "";
@@ -540,7 +540,7 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
             }
         }
 
-        // Dummy placeholder flag property (always returns 0 as per design)
+        // Constant placeholder value for bindings that need a magic-flag text.
         public string DummyMagicFlag => "0";
 
         // Rotary toggle properties for front view
@@ -1397,7 +1397,7 @@ namespace DRADARIO.Plugin.GT3REvo.ViewModels
 
         public async Task SaveConfigurationToDeviceAsync()
         {
-            // The persistent save. It waits for the semaphore, unlike the live push.
+            // The persistent save. It waits for the semaphore, as the live push does.
             await SaveConfigurationAsync(true);
         }
 
