@@ -300,8 +300,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
             // Flat reference at the stop threshold. The axis minimum of 3440 is 3500 minus the 60
             // mV padding, so the line sits just above the bottom edge.
-            _refSeries.Points.Add(new OxyPlot.DataPoint(0, 3500));
-            _refSeries.Points.Add(new OxyPlot.DataPoint(100, 3500));
+            _refSeries.Points.Add(new OxyPlot.DataPoint(0, VStopThresholdMv));
+            _refSeries.Points.Add(new OxyPlot.DataPoint(100, VStopThresholdMv));
 
             _iSeries.IsVisible = false;
             _iAxis.IsAxisVisible = false;
@@ -311,7 +311,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             _xAxis.Title = "Brightness % (full RGB sweep 0 → 255)";
 
             _vAxis.Minimum = 3440;
-            _vAxis.Maximum = 5085;
+            _vAxis.Maximum = VAxisDefaultMax;
 
             PlotModel.InvalidatePlot(true);
         }
@@ -374,12 +374,12 @@ namespace DRADARIO.Plugin.V133.ViewModels
                     // level 64 plots at 64/127*50 ≈ 25.2.
                     double gPct_r = (level / (double)RampMaxLevel) * 50.0;
                     StatusMessage = $"Measuring red ramp...   {measureStart.Elapsed.TotalSeconds:F1}s";
-                    var redLevel = await SampleOnceAsync((byte)level, 0, 0, gPct_r);
-                    if (redLevel == null) { AbortWithPowerWarning(); return; }
+                    var d = await SampleOnceAsync((byte)level, 0, 0, gPct_r);
+                    if (d == null) { AbortWithPowerWarning(); return; }
                     level += RampStepSize;
                 }
 
-                DRADARIODiagnostics redAvg = await SampleOnceAsync((byte)RampMaxLevel, 0, 0, 50);
+                DRADARIODiagnostics redAvg = await SampleOnceAsync(RampMaxLevel, 0, 0, 50);
                 if (redAvg == null) { AbortWithPowerWarning(); return; }
 
                 level = RampStepSize;
@@ -387,12 +387,12 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 {
                     double gPct_y = 50.0 + (level / (double)RampMaxLevel) * 50.0;
                     StatusMessage = $"Measuring yellow ramp...   {measureStart.Elapsed.TotalSeconds:F1}s";
-                    var yellowLevel = await SampleOnceAsync((byte)RampMaxLevel, (byte)level, 0, gPct_y);
-                    if (yellowLevel == null) { AbortWithPowerWarning(); return; }
+                    var d = await SampleOnceAsync(RampMaxLevel, (byte)level, 0, gPct_y);
+                    if (d == null) { AbortWithPowerWarning(); return; }
                     level += RampStepSize;
                 }
 
-                DRADARIODiagnostics yellowAvg = await SampleOnceAsync((byte)RampMaxLevel, (byte)RampMaxLevel, 0, 100);
+                DRADARIODiagnostics yellowAvg = await SampleOnceAsync(RampMaxLevel, RampMaxLevel, 0, 100);
                 if (yellowAvg == null) { AbortWithPowerWarning(); return; }
 
                 level = RampStepSize;
@@ -400,12 +400,12 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 {
                     double gPct_w = 100.0 + (level / (double)RampMaxLevel) * 50.0;
                     StatusMessage = $"Measuring white ramp...   {measureStart.Elapsed.TotalSeconds:F1}s";
-                    var whiteLevel = await SampleOnceAsync((byte)RampMaxLevel, (byte)RampMaxLevel, (byte)level, gPct_w);
-                    if (whiteLevel == null) { AbortWithPowerWarning(); return; }
+                    var d = await SampleOnceAsync(RampMaxLevel, RampMaxLevel, (byte)level, gPct_w);
+                    if (d == null) { AbortWithPowerWarning(); return; }
                     level += RampStepSize;
                 }
 
-                DRADARIODiagnostics whiteAvg = await SampleOnceAsync((byte)RampMaxLevel, (byte)RampMaxLevel, (byte)RampMaxLevel, 150);
+                DRADARIODiagnostics whiteAvg = await SampleOnceAsync(RampMaxLevel, RampMaxLevel, RampMaxLevel, 150);
                 if (whiteAvg == null) { AbortWithPowerWarning(); return; }
 
                 measureStart.Stop();
@@ -729,16 +729,16 @@ namespace DRADARIO.Plugin.V133.ViewModels
             if (globalPct >= 150) return VExp_White_mV;
             if (globalPct <= 50)
             {
-                double pct = globalPct / 50.0;
-                return VExp_Idle_mV + (VExp_Red_mV - VExp_Idle_mV) * pct;
+                double t = globalPct / 50.0;
+                return VExp_Idle_mV + (VExp_Red_mV - VExp_Idle_mV) * t;
             }
             if (globalPct <= 100)
             {
-                double pct = (globalPct - 50) / 50.0;
-                return VExp_Red_mV + (VExp_Yellow_mV - VExp_Red_mV) * pct;
+                double t = (globalPct - 50) / 50.0;
+                return VExp_Red_mV + (VExp_Yellow_mV - VExp_Red_mV) * t;
             }
-            double pct2 = (globalPct - 100) / 50.0;
-            return VExp_Yellow_mV + (VExp_White_mV - VExp_Yellow_mV) * pct2;
+            double t2 = (globalPct - 100) / 50.0;
+            return VExp_Yellow_mV + (VExp_White_mV - VExp_Yellow_mV) * t2;
         }
 
         private void AbortWithPowerWarning()

@@ -59,12 +59,12 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
         // Brightness ramp parameters. Levels iterate 0→127 in steps of 2 for
         // a smooth, continuous curve.
-        private const int RampMaxLevel = 127;
         /// <summary>
         /// Serves both as the loop bound and as the byte value for a colour channel at its
         /// landmark. The loops visit 2, 4, …, 126 (63 points), and 127 itself is sampled separately
         /// as the landmark.
         /// </summary>
+        private const int RampMaxLevel = 127;
         private const int RampStepSize = 2;
         /// <summary>
         /// Settle time after each paint before telemetry is read. Both phases use it.
@@ -80,11 +80,11 @@ namespace DRADARIO.Plugin.V133.ViewModels
         // Max-brightness scan: at or below the stop threshold the user is
         // asked whether to continue; below the warning threshold the scan
         // switches to fine steps.
-        private const int VStopThresholdMv = 3500;
         /// <summary>
         /// A 5 V average at or below this value triggers the continue/stop prompt in the sweep. The
         /// same value is drawn as the horizontal threshold line on the chart.
         /// </summary>
+        private const int VStopThresholdMv = 3500;
         private const int VWarnThresholdMv = 3750;
         /// <summary>
         /// While the 5 V average stays above 3750 mV the sweep advances 4 levels per point. At or
@@ -417,8 +417,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
             // Draw a horizontal line across the chart at the 3500 mV stop
             // threshold so the scan shows where the cliff is.
-            _refSeries.Points.Add(new DataPoint(0, 3500));
-            _refSeries.Points.Add(new DataPoint(100, 3500));
+            _refSeries.Points.Add(new DataPoint(0, VStopThresholdMv));
+            _refSeries.Points.Add(new DataPoint(100, VStopThresholdMv));
 
             _iSeries!.IsVisible = false;
             _iAxis!.IsAxisVisible = false;
