@@ -300,7 +300,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
         /// <summary>
         /// True for any non-zero flag value, and new arrays start at the enum's zero value.
         /// </summary>
-        public bool Button1IsMagicMode => (byte)_buttonMagicFlags[0] != 0;
+        public bool Button1IsMagicMode => _buttonMagicFlags[0] != MagicFlag.Off;
 
         public bool Button2IsMagic1
         {
@@ -312,7 +312,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[1] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 1, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 1, MagicFlag.Group2); }
         }
-        public bool Button2IsMagicMode => (byte)_buttonMagicFlags[1] != 0;
+        public bool Button2IsMagicMode => _buttonMagicFlags[1] != MagicFlag.Off;
 
         public bool Button3IsMagic1
         {
@@ -324,7 +324,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[2] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 2, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 2, MagicFlag.Group2); }
         }
-        public bool Button3IsMagicMode => (byte)_buttonMagicFlags[2] != 0;
+        public bool Button3IsMagicMode => _buttonMagicFlags[2] != MagicFlag.Off;
 
         public bool Button4IsMagic1
         {
@@ -336,7 +336,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[3] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 3, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 3, MagicFlag.Group2); }
         }
-        public bool Button4IsMagicMode => (byte)_buttonMagicFlags[3] != 0;
+        public bool Button4IsMagicMode => _buttonMagicFlags[3] != MagicFlag.Off;
 
         public bool Button5IsMagic1
         {
@@ -348,7 +348,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[4] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 4, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 4, MagicFlag.Group2); }
         }
-        public bool Button5IsMagicMode => (byte)_buttonMagicFlags[4] != 0;
+        public bool Button5IsMagicMode => _buttonMagicFlags[4] != MagicFlag.Off;
 
         public bool Button6IsMagic1
         {
@@ -360,7 +360,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[5] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 5, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 5, MagicFlag.Group2); }
         }
-        public bool Button6IsMagicMode => (byte)_buttonMagicFlags[5] != 0;
+        public bool Button6IsMagicMode => _buttonMagicFlags[5] != MagicFlag.Off;
 
         public bool Button7IsMagic1
         {
@@ -372,7 +372,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[6] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 6, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 6, MagicFlag.Group2); }
         }
-        public bool Button7IsMagicMode => (byte)_buttonMagicFlags[6] != 0;
+        public bool Button7IsMagicMode => _buttonMagicFlags[6] != MagicFlag.Off;
 
         public bool Button8IsMagic1
         {
@@ -384,7 +384,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[7] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 7, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 7, MagicFlag.Group2); }
         }
-        public bool Button8IsMagicMode => (byte)_buttonMagicFlags[7] != 0;
+        public bool Button8IsMagicMode => _buttonMagicFlags[7] != MagicFlag.Off;
 
         public bool Button9IsMagic1
         {
@@ -396,7 +396,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[8] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 8, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 8, MagicFlag.Group2); }
         }
-        public bool Button9IsMagicMode => (byte)_buttonMagicFlags[8] != 0;
+        public bool Button9IsMagicMode => _buttonMagicFlags[8] != MagicFlag.Off;
 
         public bool Button10IsMagic1
         {
@@ -408,7 +408,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[9] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 9, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 9, MagicFlag.Group2); }
         }
-        public bool Button10IsMagicMode => (byte)_buttonMagicFlags[9] != 0;
+        public bool Button10IsMagicMode => _buttonMagicFlags[9] != MagicFlag.Off;
 
         public bool Button11IsMagic1
         {
@@ -420,7 +420,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[10] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 10, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 10, MagicFlag.Group2); }
         }
-        public bool Button11IsMagicMode => (byte)_buttonMagicFlags[10] != 0;
+        public bool Button11IsMagicMode => _buttonMagicFlags[10] != MagicFlag.Off;
 
         public bool Button12IsMagic1
         {
@@ -432,7 +432,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[11] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 11, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 11, MagicFlag.Group2); }
         }
-        public bool Button12IsMagicMode => (byte)_buttonMagicFlags[11] != 0;
+        public bool Button12IsMagicMode => _buttonMagicFlags[11] != MagicFlag.Off;
 
         public bool Button13IsMagic1
         {
@@ -444,7 +444,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[12] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 12, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 12, MagicFlag.Group2); }
         }
-        public bool Button13IsMagicMode => (byte)_buttonMagicFlags[12] != 0;
+        public bool Button13IsMagicMode => _buttonMagicFlags[12] != MagicFlag.Off;
 
         public bool Button14IsMagic1
         {
@@ -456,7 +456,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[13] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 13, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 13, MagicFlag.Group2); }
         }
-        public bool Button14IsMagicMode => (byte)_buttonMagicFlags[13] != 0;
+        public bool Button14IsMagicMode => _buttonMagicFlags[13] != MagicFlag.Off;
 
         public bool Button15IsMagic1
         {
@@ -468,7 +468,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[14] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 14, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 14, MagicFlag.Group2); }
         }
-        public bool Button15IsMagicMode => (byte)_buttonMagicFlags[14] != 0;
+        public bool Button15IsMagicMode => _buttonMagicFlags[14] != MagicFlag.Off;
 
         public bool Button16IsMagic1
         {
@@ -480,7 +480,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[15] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 15, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 15, MagicFlag.Group2); }
         }
-        public bool Button16IsMagicMode => (byte)_buttonMagicFlags[15] != 0;
+        public bool Button16IsMagicMode => _buttonMagicFlags[15] != MagicFlag.Off;
 
         public bool Button17IsMagic1
         {
@@ -492,7 +492,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[16] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 16, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 16, MagicFlag.Group2); }
         }
-        public bool Button17IsMagicMode => (byte)_buttonMagicFlags[16] != 0;
+        public bool Button17IsMagicMode => _buttonMagicFlags[16] != MagicFlag.Off;
 
         public bool Button18IsMagic1
         {
@@ -504,7 +504,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[17] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 17, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 17, MagicFlag.Group2); }
         }
-        public bool Button18IsMagicMode => (byte)_buttonMagicFlags[17] != 0;
+        public bool Button18IsMagicMode => _buttonMagicFlags[17] != MagicFlag.Off;
 
         public bool Button19IsMagic1
         {
@@ -516,7 +516,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[18] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 18, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 18, MagicFlag.Group2); }
         }
-        public bool Button19IsMagicMode => (byte)_buttonMagicFlags[18] != 0;
+        public bool Button19IsMagicMode => _buttonMagicFlags[18] != MagicFlag.Off;
 
         public bool Button20IsMagic1
         {
@@ -528,7 +528,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[19] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 19, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 19, MagicFlag.Group2); }
         }
-        public bool Button20IsMagicMode => (byte)_buttonMagicFlags[19] != 0;
+        public bool Button20IsMagicMode => _buttonMagicFlags[19] != MagicFlag.Off;
 
         public MagicFlag Button1MagicFlag => _buttonMagicFlags[0];
         public MagicFlag Button2MagicFlag => _buttonMagicFlags[1];
@@ -713,7 +713,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _encoderMagicFlags[0] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Encoders, 0, MagicFlag.Group2); else ClearIfInGroup(Pool.Encoders, 0, MagicFlag.Group2); }
         }
-        public bool Encoder0IsMagicMode => (byte)_encoderMagicFlags[0] != 0;
+        public bool Encoder0IsMagicMode => _encoderMagicFlags[0] != MagicFlag.Off;
 
         public bool Encoder1IsMagic1
         {
@@ -725,7 +725,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _encoderMagicFlags[1] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Encoders, 1, MagicFlag.Group2); else ClearIfInGroup(Pool.Encoders, 1, MagicFlag.Group2); }
         }
-        public bool Encoder1IsMagicMode => (byte)_encoderMagicFlags[1] != 0;
+        public bool Encoder1IsMagicMode => _encoderMagicFlags[1] != MagicFlag.Off;
 
         public bool Encoder2IsMagic1
         {
@@ -737,7 +737,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _encoderMagicFlags[2] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Encoders, 2, MagicFlag.Group2); else ClearIfInGroup(Pool.Encoders, 2, MagicFlag.Group2); }
         }
-        public bool Encoder2IsMagicMode => (byte)_encoderMagicFlags[2] != 0;
+        public bool Encoder2IsMagicMode => _encoderMagicFlags[2] != MagicFlag.Off;
 
         public bool Encoder3IsMagic1
         {
@@ -749,7 +749,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _encoderMagicFlags[3] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Encoders, 3, MagicFlag.Group2); else ClearIfInGroup(Pool.Encoders, 3, MagicFlag.Group2); }
         }
-        public bool Encoder3IsMagicMode => (byte)_encoderMagicFlags[3] != 0;
+        public bool Encoder3IsMagicMode => _encoderMagicFlags[3] != MagicFlag.Off;
 
         public bool Encoder4IsMagic1
         {
@@ -761,7 +761,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _encoderMagicFlags[4] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Encoders, 4, MagicFlag.Group2); else ClearIfInGroup(Pool.Encoders, 4, MagicFlag.Group2); }
         }
-        public bool Encoder4IsMagicMode => (byte)_encoderMagicFlags[4] != 0;
+        public bool Encoder4IsMagicMode => _encoderMagicFlags[4] != MagicFlag.Off;
 
         public bool Encoder5IsMagic1
         {
@@ -773,7 +773,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _encoderMagicFlags[5] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Encoders, 5, MagicFlag.Group2); else ClearIfInGroup(Pool.Encoders, 5, MagicFlag.Group2); }
         }
-        public bool Encoder5IsMagicMode => (byte)_encoderMagicFlags[5] != 0;
+        public bool Encoder5IsMagicMode => _encoderMagicFlags[5] != MagicFlag.Off;
 
         public bool Encoder6IsMagic1
         {
@@ -785,7 +785,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _encoderMagicFlags[6] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Encoders, 6, MagicFlag.Group2); else ClearIfInGroup(Pool.Encoders, 6, MagicFlag.Group2); }
         }
-        public bool Encoder6IsMagicMode => (byte)_encoderMagicFlags[6] != 0;
+        public bool Encoder6IsMagicMode => _encoderMagicFlags[6] != MagicFlag.Off;
 
         public bool Encoder7IsMagic1
         {
@@ -797,7 +797,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _encoderMagicFlags[7] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Encoders, 7, MagicFlag.Group2); else ClearIfInGroup(Pool.Encoders, 7, MagicFlag.Group2); }
         }
-        public bool Encoder7IsMagicMode => (byte)_encoderMagicFlags[7] != 0;
+        public bool Encoder7IsMagicMode => _encoderMagicFlags[7] != MagicFlag.Off;
 
         public bool Encoder8IsMagic1
         {
@@ -809,7 +809,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _encoderMagicFlags[8] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Encoders, 8, MagicFlag.Group2); else ClearIfInGroup(Pool.Encoders, 8, MagicFlag.Group2); }
         }
-        public bool Encoder8IsMagicMode => (byte)_encoderMagicFlags[8] != 0;
+        public bool Encoder8IsMagicMode => _encoderMagicFlags[8] != MagicFlag.Off;
 
         public bool Encoder9IsMagic1
         {
@@ -821,7 +821,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _encoderMagicFlags[9] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Encoders, 9, MagicFlag.Group2); else ClearIfInGroup(Pool.Encoders, 9, MagicFlag.Group2); }
         }
-        public bool Encoder9IsMagicMode => (byte)_encoderMagicFlags[9] != 0;
+        public bool Encoder9IsMagicMode => _encoderMagicFlags[9] != MagicFlag.Off;
 
         // FunkyLHPush / FunkyRHPush properties (FIFO buttons[1] and buttons[8] respectively)
         public bool FunkyLHPushIsMagic1
@@ -836,7 +836,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[1] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 1, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 1, MagicFlag.Group2); }
         }
-        public bool FunkyLHPushIsMagicMode => (byte)_buttonMagicFlags[1] != 0;
+        public bool FunkyLHPushIsMagicMode => _buttonMagicFlags[1] != MagicFlag.Off;
         public bool FunkyRHPushIsMagic1
         {
             // Same array slot as Button9 (index 8).
@@ -848,7 +848,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             get => _buttonMagicFlags[8] == MagicFlag.Group2;
             set { if (value) ApplyArming(Pool.Buttons, 8, MagicFlag.Group2); else ClearIfInGroup(Pool.Buttons, 8, MagicFlag.Group2); }
         }
-        public bool FunkyRHPushIsMagicMode => (byte)_buttonMagicFlags[8] != 0;
+        public bool FunkyRHPushIsMagicMode => _buttonMagicFlags[8] != MagicFlag.Off;
 
         public MagicFlag Encoder0MagicFlag => _encoderMagicFlags[0];
         public MagicFlag Encoder1MagicFlag => _encoderMagicFlags[1];
@@ -1415,9 +1415,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 // Set before the send and cleared only by a persistent save. A successful
                 // auto-save therefore leaves the Save command enabled.
                 HasUnsavedChanges = true;
-                // The auto-save takes the semaphore only if it is free at that moment. While a
-                // load, save or initialization holds it, this change is not sent right away. It
-                // stays in _currentConfiguration and goes out with the next send.
+                // The auto-save waits for the semaphore, so while a load, save or initialization
+                // holds it, this change is sent once that operation ends.
                 _ = AutoSaveConfigurationAsync();
             }
         }
@@ -1471,8 +1470,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
         public async Task SaveConfigurationToDeviceAsync()
         {
-            // An explicit save waits for the semaphore, unlike the auto-save. It runs after any
-            // operation in progress instead of being skipped.
+            // An explicit save waits for the semaphore and runs after any operation in progress.
             await SaveConfigurationAsync(saveToEEPROM: true);
         }
 

@@ -39,8 +39,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
         public DRADARIOPluginSettings Settings { get; }
         /// <summary>
         /// Initial and maximum count are both 1, so at most one initialization, load or save holds
-        /// it at a time. Manual operations wait for it, while automatic RAM saves only try it and
-        /// give up when it is taken.
+        /// it at a time. Manual operations and automatic RAM saves both wait for it.
         /// </summary>
         private readonly SemaphoreSlim _operationSemaphore = new SemaphoreSlim(1, 1);
         /// <summary>
@@ -1039,20 +1038,20 @@ namespace DRADARIO.Plugin.V133.ViewModels
             // Re-arming the current holder returns before any notification or device write.
             if (group == MagicFlag.Group2 && g2Slot == index) return;
 
-            int evictedFromG1 = -1;        // previous occupant of the target group
-            int evictedFromG2 = -1;        // index moved out of the other group
+            int evictedIdx = -1;        // previous occupant of the target group
+            int clearedOtherIdx = -1;        // index moved out of the other group
 
             // An item moving between groups is released from its old group; its flag entry is not
             // cleared here because the write below overwrites it.
             if (group == MagicFlag.Group1 && g2Slot == index)
             {
-                evictedFromG2 = index;
+                clearedOtherIdx = index;
                 if (pool == Pool.Buttons) _buttonG2Index = -1;
                 else _encoderG2Index = -1;
             }
             else if (group == MagicFlag.Group2 && g1Slot == index)
             {
-                evictedFromG2 = index;
+                clearedOtherIdx = index;
                 if (pool == Pool.Buttons) _buttonG1Index = -1;
                 else _encoderG1Index = -1;
             }
@@ -1062,8 +1061,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
             // one-per-group rule.
             if (prevInGroupSlot != -1 && prevInGroupSlot != index)
             {
-                evictedFromG1 = prevInGroupSlot;
-                flags[evictedFromG1] = MagicFlag.Off;
+                evictedIdx = prevInGroupSlot;
+                flags[evictedIdx] = MagicFlag.Off;
             }
 
             // The flag is written before the slot update, so flags and slots agree by the time
@@ -1087,8 +1086,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
             // Raises the armed item, then the evicted holder. When the item came from the other
             // group, that recorded index is this same item, so its names are raised a second time.
             RaiseItemChanged(pool, index);
-            if (evictedFromG1 != -1) RaiseItemChanged(pool, evictedFromG1);
-            if (evictedFromG2 != -1) RaiseItemChanged(pool, evictedFromG2);
+            if (evictedIdx != -1) RaiseItemChanged(pool, evictedIdx);
+            if (clearedOtherIdx != -1) RaiseItemChanged(pool, clearedOtherIdx);
             UpdateConfiguration();
         }
 
@@ -1398,7 +1397,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
 
         /// <summary>
         /// Unified save method handling both device RAM updates and EEPROM persistence.
-        /// Set waitForSemaphore=false for automatic saves to avoid blocking the input thread.
+        /// With waitForSemaphore=false the semaphore is tried once and the save is skipped when it is taken.
         /// </summary>
         private async Task SaveConfigurationAsync(bool saveToEEPROM, bool waitForSemaphore = true)
         {
