@@ -158,7 +158,7 @@ namespace DRADARIO.Plugin.V133.HID
                 // stream behind it are disposed.
                 Disconnect();
                 _commandQueue?.Dispose();
-                (_hidStream as HidStream)?.Dispose();
+                _hidStream?.Dispose();
                 _hidDevice = null;
             }
         }

@@ -716,8 +716,8 @@ namespace DRADARIO.Plugin.V133.HID
             config.Clutches.ClutchesEnabled = response[26] == 1;
             // Mode bytes other than 1 or 2 read as Analog, so an unknown mode is rewritten as
             // Analog on the next set.
-            config.Clutches.LeftClutchMode = ClampClutchMode(response[27]);
-            config.Clutches.RightClutchMode = ClampClutchMode(response[28]);
+            config.Clutches.LeftClutchMode = ToClutchMode(response[27]);
+            config.Clutches.RightClutchMode = ToClutchMode(response[28]);
             // Activation values and the biting point are taken unclamped on read. They are clamped
             // to 0..100 only when written back.
             config.Clutches.LeftClutchButtonActivationValue = response[29];
@@ -846,7 +846,7 @@ namespace DRADARIO.Plugin.V133.HID
             }
         }
 
-        private static ClutchMode ClampClutchMode(byte b)
+        private static ClutchMode ToClutchMode(byte b)
         {
             switch (b)
             {

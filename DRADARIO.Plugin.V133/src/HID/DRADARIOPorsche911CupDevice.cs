@@ -101,13 +101,13 @@ namespace DRADARIO.Plugin.V133.HID
                     .GetHidDevices(VendorId, ProductId)
                     .FirstOrDefault(d =>
                     {
-                        // An interface whose descriptor cannot be read or cast counts as a
+                        // An interface whose descriptor cannot be read counts as a
                         // non-match, so one bad interface does not abort the search.
                         try
                         {
                             var desc = d.GetReportDescriptor();
                             return desc.DeviceItems.Any(col =>
-                                ((HidSharp.Reports.DescriptorItem)col).Usages.GetAllValues()
+                                col.Usages.GetAllValues()
                                 .Any(u => ((u >> 16) & 0xFFFF) == USAGE_PAGE && (u & 0xFFFF) == USAGE));
                         }
                         catch { return false; }
@@ -714,8 +714,8 @@ namespace DRADARIO.Plugin.V133.HID
             config.Clutches.ClutchesEnabled                = r[26] == 1;
             // Unknown mode bytes fall back to Analog, so after parsing an out-of-range byte looks
             // the same as a genuine Analog setting.
-            config.Clutches.LeftClutchMode                 = ClampClutchMode(r[27]);
-            config.Clutches.RightClutchMode                = ClampClutchMode(r[28]);
+            config.Clutches.LeftClutchMode                 = ToClutchMode(r[27]);
+            config.Clutches.RightClutchMode                = ToClutchMode(r[28]);
             config.Clutches.LeftClutchButtonActivationValue = r[29];
             config.Clutches.RightClutchButtonActivationValue= r[30];
             config.Clutches.MasterClutch                   = r[31] == 1;
@@ -812,10 +812,10 @@ namespace DRADARIO.Plugin.V133.HID
         };
 
         /// <summary>
-        /// Despite the name, this maps rather than clamps: 1 gives Button, 2 gives Smart, and every
-        /// other byte gives Analog.
+        /// Maps rather than clamps: 1 gives Button, 2 gives Smart, and every other byte gives
+        /// Analog.
         /// </summary>
-        private static ClutchMode ClampClutchMode(byte b) => b switch
+        private static ClutchMode ToClutchMode(byte b) => b switch
         {
             0x01 => ClutchMode.Button,
             0x02 => ClutchMode.Smart,
