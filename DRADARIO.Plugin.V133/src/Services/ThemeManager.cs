@@ -147,8 +147,7 @@ namespace DRADARIO.Plugin.V133.Services
             {
                 // Use pack URI to load from embedded resources
                 var uri = new Uri($"pack://application:,,,/DRADARIO.Plugin.V133;component/Views/Styles/Themes/{themeFileName}");
-                var resourceDict = new ResourceDictionary { Source = uri };
-                return resourceDict;
+                return new ResourceDictionary { Source = uri };
             }
             catch (Exception)
             {
