@@ -64,7 +64,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
 
             // Sets the first page before watching starts. _currentViewModel is still null here, so
             // nothing is disposed.
-            CurrentViewModel = GetOrCreateViewModel(typeof(DeviceInformationsViewModel));
+            CurrentViewModel = CreateViewModel(typeof(DeviceInformationsViewModel));
 
             // Starts the 5-second watchdog and tries to connect at once. A successful connect
             // raises DeviceConnected later through the dispatcher, after the subscriptions above
@@ -220,7 +220,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
         {
             if (viewModelType is Type type)
             {
-                CurrentViewModel = GetOrCreateViewModel(type);
+                CurrentViewModel = CreateViewModel(type);
             }
             else
             {
@@ -231,7 +231,7 @@ namespace DRADARIO.Plugin.V1.ViewModels
         }
 
 
-        private ViewModelBase GetOrCreateViewModel(Type type)
+        private ViewModelBase CreateViewModel(Type type)
         {
             // Disposes the outgoing page first so it drops its manager subscriptions. Every
             // navigation builds a fresh instance, even for the same type.

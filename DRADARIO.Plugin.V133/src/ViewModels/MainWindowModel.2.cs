@@ -105,7 +105,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             _diagnosticsTimer.Elapsed += OnDiagnosticsTimerTick;
 
             // Initialize first ViewModel
-            CurrentViewModel = GetOrCreateViewModel(typeof(DeviceInformationsViewModel));
+            CurrentViewModel = CreateViewModel(typeof(DeviceInformationsViewModel));
 
             // Start watching for device connection
             _deviceManager.StartWatching();
@@ -336,7 +336,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             // The command parameter must be a Type; anything else throws.
             if (viewModelType is Type type)
             {
-                CurrentViewModel = GetOrCreateViewModel(type);
+                CurrentViewModel = CreateViewModel(type);
             }
             else
             {
@@ -345,10 +345,10 @@ namespace DRADARIO.Plugin.V133.ViewModels
         }
 
         /// <summary>
-        /// Despite the name, a fresh instance is built on every call, and the current one is
+        /// A fresh instance is built on every call, and the current one is
         /// disposed first. Page state therefore does not survive navigating away and back.
         /// </summary>
-        private ViewModelBase GetOrCreateViewModel(Type type)
+        private ViewModelBase CreateViewModel(Type type)
         {
             // Dispose the current ViewModel
             _currentViewModel?.Dispose();
@@ -387,21 +387,21 @@ namespace DRADARIO.Plugin.V133.ViewModels
         private void UpdatePorscheDelegates()
         {
             // Button MagicFlag values — enum numeric values (int) -> 1..20
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < DRADARIOPorscheConfiguration.ButtonCount; i++)
             {
                 int idx = i;
                 // Buttons are published as 1..20 and encoders as 0..9. A missing configuration,
                 // array or element gives the enum's default and publishes 0.
                 BridgeAttach($"DRADARIO.Porsche_911_Button{i + 1}.MagicFlag", typeof(int),
-                    () => (int)(byte)(Settings?.PorscheCurrentConfiguration?.Buttons?[idx]?.MagicFlag).GetValueOrDefault());
+                    () => (int)(Settings?.PorscheCurrentConfiguration?.Buttons?[idx]?.MagicFlag).GetValueOrDefault());
             }
 
             // Encoder MagicFlag values
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < DRADARIOPorscheConfiguration.EncoderCount; i++)
             {
                 int idx = i;
                 BridgeAttach($"DRADARIO.Porsche_911_Encoder{i}.MagicFlag", typeof(int),
-                    () => (int)(byte)(Settings?.PorscheCurrentConfiguration?.Encoders?[idx]?.MagicFlag).GetValueOrDefault());
+                    () => (int)(Settings?.PorscheCurrentConfiguration?.Encoders?[idx]?.MagicFlag).GetValueOrDefault());
             }
 
             // Clutch enabled flag
@@ -427,12 +427,12 @@ namespace DRADARIO.Plugin.V133.ViewModels
             BridgeDetach("DRADARIO.SerialNumber");
             BridgeDetach("DRADARIO.IsDeviceConnected");
 
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < DRADARIOPorscheConfiguration.ButtonCount; i++)
             {
                 BridgeDetach($"DRADARIO.Porsche_911_Button{i + 1}.MagicFlag");
             }
 
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < DRADARIOPorscheConfiguration.EncoderCount; i++)
             {
                 BridgeDetach($"DRADARIO.Porsche_911_Encoder{i}.MagicFlag");
             }

@@ -55,7 +55,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
         {
             get => _currentViewModel;
             // Assigns and notifies without an equality check, and does not dispose the old view
-            // model; GetOrCreateViewModel disposes it before building the replacement.
+            // model; CreateViewModel disposes it before building the replacement.
             set
             {
                 _currentViewModel = value;
@@ -145,7 +145,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
             _diagnosticsTimer.Elapsed += OnDiagnosticsTimerTick;
 
             // Default view: Device Information
-            CurrentViewModel = GetOrCreateViewModel(typeof(DeviceInformationsViewModel));
+            CurrentViewModel = CreateViewModel(typeof(DeviceInformationsViewModel));
 
             // Start watching for device connections
             _deviceManager.StartWatching();
@@ -408,10 +408,10 @@ namespace DRADARIO.Plugin.V133.ViewModels
         private void Navigate(object viewModelType)
         {
             // Anything other than a Type, such as a string name, throws here; a Type without a
-            // factory throws in GetOrCreateViewModel.
+            // factory throws in CreateViewModel.
             if (viewModelType is Type type)
             {
-                CurrentViewModel = GetOrCreateViewModel(type);
+                CurrentViewModel = CreateViewModel(type);
             }
             else
             {
@@ -422,7 +422,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
         /// <summary>
         /// Gets or creates an instance of the requested ViewModel
         /// </summary>
-        private ViewModelBase GetOrCreateViewModel(Type type)
+        private ViewModelBase CreateViewModel(Type type)
         {
             // Just dispose the current VM - factory will create a new instance with proper dependencies
             _currentViewModel?.Dispose();
@@ -470,7 +470,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
         private void UpdatePorscheDelegates()
         {
             // MagicFlag delegates for all 30 inputs (20 buttons + 10 encoders)
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < DRADARIOPorscheConfiguration.ButtonCount; i++)
             {
                 // This is a copy made per iteration, because the lambdas run later, when the host
                 // queries them.
@@ -481,7 +481,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                 BridgeAttach($"DRADARIO.Porsche_911_Button{i+1}.MagicFlag", typeof(int),
                     () => (int)(Settings?.PorscheCurrentConfiguration?.Buttons?[index]?.MagicFlag ?? default(MagicFlag)));
             }
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < DRADARIOPorscheConfiguration.EncoderCount; i++)
             {
                 int index = i;
                 BridgeAttach($"DRADARIO.Porsche_911_Encoder{i}.MagicFlag", typeof(int),
@@ -517,11 +517,11 @@ namespace DRADARIO.Plugin.V133.ViewModels
             BridgeDetach("DRADARIO.IsDeviceConnected");
 
             // Detach MagicFlag delegates for all 30 inputs
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < DRADARIOPorscheConfiguration.ButtonCount; i++)
             {
                 BridgeDetach($"DRADARIO.Porsche_911_Button{i+1}.MagicFlag");
             }
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < DRADARIOPorscheConfiguration.EncoderCount; i++)
             {
                 BridgeDetach($"DRADARIO.Porsche_911_Encoder{i}.MagicFlag");
             }
