@@ -277,7 +277,7 @@ namespace DRADARIO.Plugin.V133.ViewModels
                         Debug.WriteLine("[ClutchViewModel] Calibration finished and saved");
                         CalibrationState = ClutchCalibrationState.Done;
                         
-                        // Brief pause temporaneo per mostrare "Done" prima del reset
+                        // Brief pause to show "Done" before the reset
                         await Task.Delay(2000); // 2 secondi per vedere il messaggio
                         
                         // Auto-reset per nuova calibrazione
