@@ -26,12 +26,11 @@ namespace DRADARIO.Plugin.V1.HID
         /// Offset 1 holds the command group and offset 2 the sub-command. The button-tab enter,
         /// exit and read requests all share this group.
         /// </summary>
-        private const byte CMD_GET_CONFIG = 0x02;
+        private const byte CMD_CONFIG = 0x02;
         /// <summary>
-        /// Despite the name, this group also carries calibration start, finish, read and save, plus
-        /// the firmware query.
+        /// Carries calibration start, finish, read and save, plus the firmware query.
         /// </summary>
-        private const byte CMD_SET_CLUTCH = 0x03;
+        private const byte CMD_CLUTCH = 0x03;
         private const byte CMD_GET_FIRMWARE = 0x06;
 
         /// <summary>
@@ -171,7 +170,7 @@ namespace DRADARIO.Plugin.V1.HID
                 command[0] = REPORT_ID_MAGIC;
                 // The firmware query travels in the clutch group, with 0x06 as the sub-command at
                 // offset 2.
-                command[1] = CMD_SET_CLUTCH;       // 0x03
+                command[1] = CMD_CLUTCH;       // 0x03
                 command[2] = CMD_GET_FIRMWARE;     // 0x06
 
                 // Send request and wait for response
@@ -227,7 +226,7 @@ namespace DRADARIO.Plugin.V1.HID
                 
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_GET_CONFIG;
+                command[1] = CMD_CONFIG;
                 
                 var response = await _commandQueue.SendCommandAsync(command, 1000);
                 
@@ -273,7 +272,7 @@ namespace DRADARIO.Plugin.V1.HID
 
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_GET_CONFIG;
+                command[1] = CMD_CONFIG;
                 command[2] = 0x04; // Button tab subcommand
 
                 var response = await _commandQueue.SendCommandAsync(command, 1000);
@@ -360,7 +359,7 @@ namespace DRADARIO.Plugin.V1.HID
                 
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_SET_CLUTCH;
+                command[1] = CMD_CLUTCH;
                 command[2] = 0x02; // START_CALIBRATION
                 
                 // Fire and forget - device doesn't respond
@@ -390,7 +389,7 @@ namespace DRADARIO.Plugin.V1.HID
             {
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_SET_CLUTCH;
+                command[1] = CMD_CLUTCH;
                 command[2] = 0x03; // FINISH_CALIBRATION
                 
                 // Fire and forget - device doesn't respond
@@ -424,7 +423,7 @@ namespace DRADARIO.Plugin.V1.HID
             {
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_SET_CLUTCH;
+                command[1] = CMD_CLUTCH;
                 command[2] = 0x04; // GET_CALIBRATION_DATA
                 
                 var response = await _commandQueue.SendCommandAsync(command, 200);
@@ -459,7 +458,7 @@ namespace DRADARIO.Plugin.V1.HID
                 
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_SET_CLUTCH;
+                command[1] = CMD_CLUTCH;
                 command[2] = 0x05; // SAVE_CALIBRATION
                 
                 // This command doesn't respond - fire and forget
@@ -492,7 +491,7 @@ namespace DRADARIO.Plugin.V1.HID
             {
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_GET_CONFIG;      // 0x02
+                command[1] = CMD_CONFIG;      // 0x02
                 command[2] = 0x02;                // Enter Button Config Tab (NO RESPONSE)
                 
                 // The result reflects only whether the write succeeded.
@@ -512,7 +511,7 @@ namespace DRADARIO.Plugin.V1.HID
             {
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_GET_CONFIG;      // 0x02
+                command[1] = CMD_CONFIG;      // 0x02
                 command[2] = 0x03;                // Exit Button Config Tab (NO RESPONSE)
                 
                 // Fire and forget - command doesn't respond

@@ -146,8 +146,8 @@ namespace DRADARIO.Plugin.V1.HID
         /// and tab requests, and 0x03 prefixes calibration and firmware requests. CMD_GET_FIRMWARE
         /// is used as the byte-2 subcommand.
         /// </summary>
-        private const byte CMD_GET_CONFIG = 0x02;
-        private const byte CMD_SET_CLUTCH = 0x03;
+        private const byte CMD_CONFIG = 0x02;
+        private const byte CMD_CLUTCH = 0x03;
         private const byte CMD_GET_FIRMWARE = 0x06;
 
         // Top-level collection identifying usage criteria (independent of generated ID)
@@ -283,7 +283,7 @@ namespace DRADARIO.Plugin.V1.HID
                 // Request firmware version using command 03 06
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_SET_CLUTCH;
+                command[1] = CMD_CLUTCH;
                 command[2] = CMD_GET_FIRMWARE;
                 
                 Debug.WriteLine("[DRADARIOPorsche911Cup] Requesting firmware info...");
@@ -336,7 +336,7 @@ namespace DRADARIO.Plugin.V1.HID
                 command[0] = REPORT_ID_MAGIC;
                 // Byte 2 stays 0, which separates this full read from the tab enter, tab exit and
                 // button-page requests that share byte 1 = 0x02.
-                command[1] = CMD_GET_CONFIG;
+                command[1] = CMD_CONFIG;
                 // All other bytes remain 0
                 
                 Debug.WriteLine("[DRADARIOPorsche911Cup] Requesting configuration...");
@@ -446,7 +446,7 @@ namespace DRADARIO.Plugin.V1.HID
                 
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_SET_CLUTCH;
+                command[1] = CMD_CLUTCH;
                 command[2] = 0x02; // Calibration start subcommand
                 
                 Debug.WriteLine("[DRADARIOPorsche911Cup] Starting clutch calibration...");
@@ -483,7 +483,7 @@ namespace DRADARIO.Plugin.V1.HID
             {
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_SET_CLUTCH;
+                command[1] = CMD_CLUTCH;
                 command[2] = 0x03; // Calibration finish subcommand
                 
                 Debug.WriteLine("[DRADARIOPorsche911Cup] Finishing clutch calibration...");
@@ -520,7 +520,7 @@ namespace DRADARIO.Plugin.V1.HID
             {
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_SET_CLUTCH;
+                command[1] = CMD_CLUTCH;
                 command[2] = 0x04; // Get clutch data subcommand
                 
                 var response = await _commandQueue.SendCommandAsync(command);
@@ -560,7 +560,7 @@ namespace DRADARIO.Plugin.V1.HID
                 
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_SET_CLUTCH;
+                command[1] = CMD_CLUTCH;
                 command[2] = 0x05; // Save calibration subcommand
                 
                 Debug.WriteLine("[DRADARIOPorsche911Cup] Saving clutch calibration to EEPROM...");
@@ -599,7 +599,7 @@ namespace DRADARIO.Plugin.V1.HID
             {
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_GET_CONFIG; // 02
+                command[1] = CMD_CONFIG; // 02
                 command[2] = 0x02;            // Subcommand for tab enter
                 // The returned value is the write result alone; no reply is read.
                 var response = await _commandQueue.SendCommandAsync(command, 100, expectsResponse: false);
@@ -621,7 +621,7 @@ namespace DRADARIO.Plugin.V1.HID
             {
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_GET_CONFIG; // 02
+                command[1] = CMD_CONFIG; // 02
                 command[2] = 0x03;            // Subcommand for tab exit
                 // A failed write returns false, as does an exception, for example after the queue
                 // was disposed.
@@ -646,7 +646,7 @@ namespace DRADARIO.Plugin.V1.HID
                 
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_GET_CONFIG; // 02
+                command[1] = CMD_CONFIG; // 02
                 // Byte 2 = 0x04 asks for the button page; apart from that, the request and the
                 // reply checks mirror GetConfigurationAsync.
                 command[2] = 0x04;            // Subcommand for "Get button page"

@@ -21,12 +21,12 @@ namespace DRADARIO.Plugin.V133.HID
         private const byte REPORT_ID_MAGIC = 0x78;
 
         // Command codes (sent in byte 1 of magic number report)
-        private const byte CMD_GET_CONFIG = 0x02;        // 2
+        private const byte CMD_CONFIG = 0x02;        // 2
         /// <summary>
-        /// Despite the name, the 0x03 family also carries the firmware read (sub 0x06) and the
-        /// calibration sub-commands 0x02 to 0x05, all sent in byte 2.
+        /// The 0x03 family carries the firmware read (sub 0x06) and the calibration sub-commands
+        /// 0x02 to 0x05, all sent in byte 2.
         /// </summary>
-        private const byte CMD_SET_CLUTCH = 0x03;        // 3
+        private const byte CMD_CLUTCH = 0x03;        // 3
 
         // Sub-command of the 0x03 family (sent in byte 2)
         private const byte CMD_GET_FIRMWARE = 0x06;      // 6  firmware read
@@ -188,7 +188,7 @@ namespace DRADARIO.Plugin.V133.HID
                 byte[] firmwareCmd = new byte[64];
                 firmwareCmd[0] = REPORT_ID_MAGIC;
                 // The firmware read reuses the 0x03 family; sub-command 0x06 in byte 2 selects it.
-                firmwareCmd[1] = CMD_SET_CLUTCH;  // 0x03
+                firmwareCmd[1] = CMD_CLUTCH;  // 0x03
                 firmwareCmd[2] = CMD_GET_FIRMWARE;  // 0x06
 
                 var response = await _commandQueue.SendCommandAsync(firmwareCmd, timeoutMs: 500, expectsResponse: true, postCommandDelayMs: 50);
@@ -241,7 +241,7 @@ namespace DRADARIO.Plugin.V133.HID
                 // Byte 2: Retrieve-data sub-channel (0x00)
                 byte[] getConfigCmd = new byte[64];
                 getConfigCmd[0] = REPORT_ID_MAGIC;
-                getConfigCmd[1] = CMD_GET_CONFIG;
+                getConfigCmd[1] = CMD_CONFIG;
                 getConfigCmd[2] = RETRIEVE_SUBCHANNEL;
 
                 // 1000 ms read timeout.
@@ -286,7 +286,7 @@ namespace DRADARIO.Plugin.V133.HID
             {
                 var cmd = new byte[64];
                 cmd[0] = REPORT_ID_MAGIC;
-                cmd[1] = CMD_GET_CONFIG;
+                cmd[1] = CMD_CONFIG;
                 cmd[2] = RETRIEVE_SUBCHANNEL;
 
                 var response = await _commandQueue.SendCommandAsync(
@@ -382,7 +382,7 @@ namespace DRADARIO.Plugin.V133.HID
                 // Byte 2: Sub-command (0x02 = start)
                 byte[] calibCmd = new byte[64];
                 calibCmd[0] = REPORT_ID_MAGIC;
-                calibCmd[1] = CMD_SET_CLUTCH;
+                calibCmd[1] = CMD_CLUTCH;
                 calibCmd[2] = 0x02;  // Start calibration
 
                 // Fire-and-forget: the wheel does not echo a response.
@@ -419,7 +419,7 @@ namespace DRADARIO.Plugin.V133.HID
                 // Byte 2: Sub-command (0x03 = finish)
                 byte[] calibCmd = new byte[64];
                 calibCmd[0] = REPORT_ID_MAGIC;
-                calibCmd[1] = CMD_SET_CLUTCH;
+                calibCmd[1] = CMD_CLUTCH;
                 calibCmd[2] = 0x03;  // Finish calibration
 
                 var response = await _commandQueue.SendCommandAsync(calibCmd, timeoutMs: 100, expectsResponse: false);
@@ -455,7 +455,7 @@ namespace DRADARIO.Plugin.V133.HID
                 // Byte 2: Sub-command (0x04 = get data)
                 byte[] calibCmd = new byte[64];
                 calibCmd[0] = REPORT_ID_MAGIC;
-                calibCmd[1] = CMD_SET_CLUTCH;
+                calibCmd[1] = CMD_CLUTCH;
                 calibCmd[2] = 0x04;  // Get clutch calibration data
 
                 // 200 ms read timeout.
@@ -493,7 +493,7 @@ namespace DRADARIO.Plugin.V133.HID
 
                 byte[] saveCmd = new byte[64];
                 saveCmd[0] = REPORT_ID_MAGIC;
-                saveCmd[1] = CMD_SET_CLUTCH;
+                saveCmd[1] = CMD_CLUTCH;
                 saveCmd[2] = 0x05;  // Save calibration to EEPROM
 
                 // With expectsResponse false the queue never uses timeoutMs. The wait is the
@@ -531,7 +531,7 @@ namespace DRADARIO.Plugin.V133.HID
             {
                 byte[] cmd = new byte[64];
                 cmd[0] = REPORT_ID_MAGIC;            // 0x78
-                cmd[1] = CMD_GET_CONFIG;             // 0x02
+                cmd[1] = CMD_CONFIG;             // 0x02
                 // Sub-channel 0x02 of the 0x02 command is tab-enter; 0x03 is tab-exit and 0x04 is
                 // the button-tab read.
                 cmd[2] = 0x02;                       // sub-channel: tab-enter
@@ -559,7 +559,7 @@ namespace DRADARIO.Plugin.V133.HID
             {
                 byte[] cmd = new byte[64];
                 cmd[0] = REPORT_ID_MAGIC;
-                cmd[1] = CMD_GET_CONFIG;
+                cmd[1] = CMD_CONFIG;
                 cmd[2] = 0x03;   // tab-exit
 
                 // Fire-and-forget: the wheel does not echo on this command.
@@ -655,7 +655,7 @@ namespace DRADARIO.Plugin.V133.HID
                 // Command: 0x78 0x02 0x04 (Sub-command 0x04 for button tab config retrieval)
                 byte[] getConfigCmd = new byte[64];
                 getConfigCmd[0] = REPORT_ID_MAGIC;
-                getConfigCmd[1] = CMD_GET_CONFIG;
+                getConfigCmd[1] = CMD_CONFIG;
                 getConfigCmd[2] = 0x04;  // Sub-command for button tab configuration
 
                 var response = await _commandQueue.SendCommandAsync(getConfigCmd, timeoutMs: 1000, expectsResponse: true, postCommandDelayMs: 50);

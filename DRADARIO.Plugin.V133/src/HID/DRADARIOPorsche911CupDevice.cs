@@ -35,12 +35,12 @@ namespace DRADARIO.Plugin.V133.HID
         /// Byte 1 for configuration traffic. Byte 2 then picks the sub-command: 0 is a plain read,
         /// 2 and 3 enter and leave the button tab, and 4 is the read used for the button tab.
         /// </summary>
-        private const byte CMD_GET_CONFIG      = 0x02;
+        private const byte CMD_CONFIG          = 0x02;
         /// <summary>
         /// Byte 1 for the clutch calibration family, with sub-commands 2 to 5 in byte 2. It is also
         /// byte 1 of the firmware query, where CMD_GET_FIRMWARE goes in byte 2.
         /// </summary>
-        private const byte CMD_SET_CLUTCH      = 0x03;
+        private const byte CMD_CLUTCH          = 0x03;
         private const byte CMD_GET_FIRMWARE    = 0x06;
         /// <summary>
         /// Byte 0 of LED frames. These frames are always sent without waiting for a reply.
@@ -202,7 +202,7 @@ namespace DRADARIO.Plugin.V133.HID
                 // CMD_GET_FIRMWARE at position 2 as its sub-command.
                 var report = new byte[64];
                 report[0] = REPORT_ID_MAGIC;
-                report[1] = CMD_SET_CLUTCH;
+                report[1] = CMD_CLUTCH;
                 report[2] = CMD_GET_FIRMWARE;
 
                 Debug.WriteLine("[DRADARIOPorsche911Cup] Requesting firmware info...");
@@ -255,7 +255,7 @@ namespace DRADARIO.Plugin.V133.HID
 
                 var report = new byte[64];
                 report[0] = REPORT_ID_MAGIC;
-                report[1] = CMD_GET_CONFIG;
+                report[1] = CMD_CONFIG;
                 report[2] = RETRIEVE_SUBCHANNEL;
 
                 Debug.WriteLine("[DRADARIOPorsche911Cup] Requesting configuration...");
@@ -323,7 +323,7 @@ namespace DRADARIO.Plugin.V133.HID
             {
                 var report = new byte[64];
                 report[0] = REPORT_ID_MAGIC;
-                report[1] = CMD_GET_CONFIG;
+                report[1] = CMD_CONFIG;
                 report[2] = RETRIEVE_SUBCHANNEL;
 
                 var response = await _commandQueue.SendCommandAsync(report, 500);
@@ -433,7 +433,7 @@ namespace DRADARIO.Plugin.V133.HID
 
                 var report = new byte[64];
                 report[0] = REPORT_ID_MAGIC;
-                report[1] = CMD_SET_CLUTCH;
+                report[1] = CMD_CLUTCH;
                 report[2] = 0x02; // TABENTER_CALIB
 
                 // With expectsResponse false, Success means only that the report was written. The
@@ -463,7 +463,7 @@ namespace DRADARIO.Plugin.V133.HID
             {
                 var report = new byte[64];
                 report[0] = REPORT_ID_MAGIC;
-                report[1] = CMD_SET_CLUTCH;
+                report[1] = CMD_CLUTCH;
                 report[2] = 0x03; // TABEXIT_CALIB
 
                 var response = await _commandQueue.SendCommandAsync(report, 100, expectsResponse: false);
@@ -497,7 +497,7 @@ namespace DRADARIO.Plugin.V133.HID
             {
                 var report = new byte[64];
                 report[0] = REPORT_ID_MAGIC;
-                report[1] = CMD_SET_CLUTCH;
+                report[1] = CMD_CLUTCH;
                 report[2] = 0x04; // TABCLUTCH_CALIB
 
                 var response = await _commandQueue.SendCommandAsync(report, 200);
@@ -528,7 +528,7 @@ namespace DRADARIO.Plugin.V133.HID
 
                 var report = new byte[64];
                 report[0] = REPORT_ID_MAGIC;
-                report[1] = CMD_SET_CLUTCH;
+                report[1] = CMD_CLUTCH;
                 report[2] = 0x05; // TABCLUTCH_CALIB_SAVE
 
                 var response = await _commandQueue.SendCommandAsync(report, 1000, expectsResponse: false);
@@ -562,7 +562,7 @@ namespace DRADARIO.Plugin.V133.HID
             {
                 var report = new byte[64];
                 report[0] = REPORT_ID_MAGIC;
-                report[1] = CMD_GET_CONFIG;
+                report[1] = CMD_CONFIG;
                 report[2] = 0x02; // TABENTER_BUTTON
 
                 var response = await _commandQueue.SendCommandAsync(report, 100, expectsResponse: false);
@@ -584,7 +584,7 @@ namespace DRADARIO.Plugin.V133.HID
             {
                 var report = new byte[64];
                 report[0] = REPORT_ID_MAGIC;
-                report[1] = CMD_GET_CONFIG;
+                report[1] = CMD_CONFIG;
                 report[2] = 0x03; // TABEXIT_BUTTON
 
                 var response = await _commandQueue.SendCommandAsync(report, 100, expectsResponse: false);
@@ -658,7 +658,7 @@ namespace DRADARIO.Plugin.V133.HID
 
                 var report = new byte[64];
                 report[0] = REPORT_ID_MAGIC;
-                report[1] = CMD_GET_CONFIG;
+                report[1] = CMD_CONFIG;
                 report[2] = 4;
 
                 var response = await _commandQueue.SendCommandAsync(report, 1000);
