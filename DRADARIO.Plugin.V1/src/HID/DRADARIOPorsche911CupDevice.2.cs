@@ -170,7 +170,7 @@ namespace DRADARIO.Plugin.V1.HID
                 command[0] = REPORT_ID_MAGIC;
                 // The firmware query travels in the clutch group, with 0x06 as the sub-command at
                 // offset 2.
-                command[1] = CMD_CLUTCH;       // 0x03
+                command[1] = CMD_CLUTCH;           // 0x03
                 command[2] = CMD_GET_FIRMWARE;     // 0x06
 
                 // Send request and wait for response
@@ -491,7 +491,7 @@ namespace DRADARIO.Plugin.V1.HID
             {
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_CONFIG;      // 0x02
+                command[1] = CMD_CONFIG;          // 0x02
                 command[2] = 0x02;                // Enter Button Config Tab (NO RESPONSE)
                 
                 // The result reflects only whether the write succeeded.
@@ -511,7 +511,7 @@ namespace DRADARIO.Plugin.V1.HID
             {
                 var command = new byte[64];
                 command[0] = REPORT_ID_MAGIC;
-                command[1] = CMD_CONFIG;      // 0x02
+                command[1] = CMD_CONFIG;          // 0x02
                 command[2] = 0x03;                // Exit Button Config Tab (NO RESPONSE)
                 
                 // Fire and forget - command doesn't respond

@@ -21,12 +21,12 @@ namespace DRADARIO.Plugin.V133.HID
         private const byte REPORT_ID_MAGIC = 0x78;
 
         // Command codes (sent in byte 1 of magic number report)
-        private const byte CMD_CONFIG = 0x02;        // 2
+        private const byte CMD_CONFIG = 0x02;            // 2
         /// <summary>
         /// The 0x03 family carries the firmware read (sub 0x06) and the calibration sub-commands
         /// 0x02 to 0x05, all sent in byte 2.
         /// </summary>
-        private const byte CMD_CLUTCH = 0x03;        // 3
+        private const byte CMD_CLUTCH = 0x03;            // 3
 
         // Sub-command of the 0x03 family (sent in byte 2)
         private const byte CMD_GET_FIRMWARE = 0x06;      // 6  firmware read
@@ -188,7 +188,7 @@ namespace DRADARIO.Plugin.V133.HID
                 byte[] firmwareCmd = new byte[64];
                 firmwareCmd[0] = REPORT_ID_MAGIC;
                 // The firmware read reuses the 0x03 family; sub-command 0x06 in byte 2 selects it.
-                firmwareCmd[1] = CMD_CLUTCH;  // 0x03
+                firmwareCmd[1] = CMD_CLUTCH;      // 0x03
                 firmwareCmd[2] = CMD_GET_FIRMWARE;  // 0x06
 
                 var response = await _commandQueue.SendCommandAsync(firmwareCmd, timeoutMs: 500, expectsResponse: true, postCommandDelayMs: 50);
@@ -531,7 +531,7 @@ namespace DRADARIO.Plugin.V133.HID
             {
                 byte[] cmd = new byte[64];
                 cmd[0] = REPORT_ID_MAGIC;            // 0x78
-                cmd[1] = CMD_CONFIG;             // 0x02
+                cmd[1] = CMD_CONFIG;                 // 0x02
                 // Sub-channel 0x02 of the 0x02 command is tab-enter; 0x03 is tab-exit and 0x04 is
                 // the button-tab read.
                 cmd[2] = 0x02;                       // sub-channel: tab-enter

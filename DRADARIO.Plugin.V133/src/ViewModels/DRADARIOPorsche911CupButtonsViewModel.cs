@@ -1038,8 +1038,8 @@ namespace DRADARIO.Plugin.V133.ViewModels
             // Re-arming the current holder returns before any notification or device write.
             if (group == MagicFlag.Group2 && g2Slot == index) return;
 
-            int evictedIdx = -1;        // previous occupant of the target group
-            int clearedOtherIdx = -1;        // index moved out of the other group
+            int evictedIdx = -1;           // previous occupant of the target group
+            int clearedOtherIdx = -1;      // index moved out of the other group
 
             // An item moving between groups is released from its old group; its flag entry is not
             // cleared here because the write below overwrites it.
